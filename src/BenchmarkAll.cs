@@ -145,7 +145,7 @@ namespace GapCloser.Fixes
                 // Unchosen parts are off in both halves, so each step measures only the chosen
                 // parts against all of them off.
                 foreach (Part part in Here) part.Set(on && chosen.Contains(part));
-            });
+            }, true);
         }
 
         private static void Next()

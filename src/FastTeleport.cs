@@ -108,7 +108,7 @@ internal static class FastTeleport
     {
       var id = item.Trim();
       // Listing this mod's own ID never disables the fix.
-      if (id.Length > 0 && !string.Equals(id, Plugin.Id, StringComparison.OrdinalIgnoreCase) &&
+      if (id.Length > 0 && !string.Equals(id, Plugin.ModGuid, StringComparison.OrdinalIgnoreCase) &&
           present.Contains(id))
         return id;
     }

@@ -8,6 +8,9 @@ using UnityEngine;
 
 namespace GapCloser.Fixes
 {
+    // Off: no smoke; Normal: the game's smoke.
+    internal enum SmokeMode { Off, Normal }
+
     internal static class SmokeOption
     {
         private const string Name = "Smoke";

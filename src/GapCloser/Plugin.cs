@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
@@ -117,6 +118,46 @@ namespace GapCloser
                 return false;
             }
             return true;
+        }
+
+        // True when the method's code digest is listed, or another digest with ForceOnUntestedVersions on.
+        // The digest goes in the log when it was not checked, so a user can report it
+        internal static bool CodeMatches(string fix, MethodBase method, string[] checkedCodes)
+        {
+            if (method == null)
+            {
+                Log.LogWarning($"{fix}: the method to check was not found, the fix stays off");
+                return false;
+            }
+            string code = CodeDigest(method);
+            if (Array.IndexOf(checkedCodes, code) >= 0)
+            {
+                return true;
+            }
+            string target = $"{method.DeclaringType?.FullName}.{method.Name}";
+            if (_force.Value)
+            {
+                Log.LogWarning($"{fix}: {target} code {code} is not a checked version ({string.Join(", ", checkedCodes)}), forced on by ForceOnUntestedVersions");
+                return true;
+            }
+            Log.LogWarning($"{fix}: {target} code {code} is not a checked version ({string.Join(", ", checkedCodes)}), the fix stays off (ForceOnUntestedVersions turns it on)");
+            return false;
+        }
+
+        // CRC-32 of the method's IL bytes, as 8 upper-case hex digits.
+        internal static string CodeDigest(MethodBase method)
+        {
+            byte[] il = method.GetMethodBody()?.GetILAsByteArray() ?? new byte[0];
+            uint crc = 0xFFFFFFFF;
+            foreach (byte b in il)
+            {
+                crc ^= b;
+                for (int bit = 0; bit < 8; bit++)
+                {
+                    crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
+                }
+            }
+            return (~crc).ToString("X8");
         }
 
         /// <summary>
