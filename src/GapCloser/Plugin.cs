@@ -62,8 +62,21 @@ namespace GapCloser
             ApplyFix("ExtraSlotsFindSlot", Fixes.ExtraSlotsFindSlot.Apply);
             ApplyFix("ExtraSlotsCountItems", Fixes.ExtraSlotsCountItems.Apply);
             ApplyFix("AzuCraftyBoxesChestNames", Fixes.AzuCraftyBoxesChestNames.Apply);
+            ApplyFix("SmokeOption", Fixes.SmokeOption.Apply);
+            ApplyFix("ChestReloadSkip", Fixes.ChestReloadSkip.Apply);
+            ApplyFix("AzuCraftyBoxesBuildCounts", Fixes.AzuCraftyBoxesBuildCounts.Apply);
+            ApplyFix("LightFlickerOffscreen", Fixes.LightFlickerOffscreen.Apply);
+            ApplyFix("ObjectLoadBudget", Fixes.ObjectLoadBudget.Apply);
+            // Before PieceBatching and OcclusionCulling: its later look-up needs the Harmony
+            // instance that only Apply hands it.
+            ApplyFix("OtherMerger", Fixes.OtherMerger.Apply);
+            ApplyFix("PieceBatching", Fixes.PieceBatching.Apply);
+            ApplyFix("HiddenLights", Fixes.HiddenLights.Apply);
+            // Before OcclusionCulling, whose shader load reads the setting this binds.
+            ApplyFix("SunShadows", Fixes.SunShadows.Apply);
             ApplyFix("OcclusionCulling", Fixes.OcclusionCulling.Apply);
             ApplyFix("RockSupport", Fixes.RockSupport.Apply);
+            ApplyFix("BenchmarkAll", Fixes.BenchmarkAll.Apply);
         }
 
         // every fix's own work that runs once per frame
@@ -76,6 +89,10 @@ namespace GapCloser
             Fixes.Benchmark.Frame();
             Fixes.OcclusionCulling.Frame();
             Fixes.RockSupport.Frame();
+            Fixes.ChestReloadSkip.Frame();
+            Fixes.HiddenLights.Frame();
+            Fixes.PieceBatching.Frame();
+            Fixes.BenchmarkAll.Frame();
         }
 
         // one fix applied in one try: an exception is logged and the other fixes are still applied

@@ -302,6 +302,8 @@ public class ZNetScene : MonoBehaviour
         }
     }
 
+    public GameObject Create(ZDO zdo) => CreateObject(zdo);
+
     private GameObject CreateObject(ZDO zdo)
     {
         var prefab = GetPrefab(zdo.m_prefab);

@@ -496,3 +496,9 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
 
     public string GetHoverName() => m_name;
 }
+
+public class Fermenter : MonoBehaviour
+{
+    public float m_fermentationDuration = 2400f;
+    private void Awake() { }
+}
