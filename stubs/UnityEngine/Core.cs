@@ -298,16 +298,16 @@ namespace UnityEngine
             for (var t = this; t != null; t = t._parent) yield return t;
         }
 
-        public T GetComponentInParent<T>() => Parents().Select(t => t.gameObject.GetComponent<T>()).FirstOrDefault(c => c != null);
+        public new T GetComponentInParent<T>() => Parents().Select(t => t.gameObject.GetComponent<T>()).FirstOrDefault(c => c != null);
 
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        public new T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
             GetComponentsInChildren(includeInactive, list);
             return list.ToArray();
         }
 
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
+        public new void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
         {
             result.Clear();
             Collect(includeInactive, result);
