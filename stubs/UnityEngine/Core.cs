@@ -108,7 +108,7 @@ namespace UnityEngine
         {
             if (_activeSelf == value) return;
             _activeSelf = value;
-            foreach (var b in GetComponentsInChildren<MonoBehaviour>(true)) if (value) b.Enabled(); else b.Disabled();
+            foreach (var b in GetComponentsInChildren<MonoBehaviour>(true)) if (value) b.Activated(); else b.Disabled();
         }
 
         private void Attach(Component c)
@@ -216,7 +216,8 @@ namespace UnityEngine
         // lists and arrays are copied so the copy does not share them with the original.
         internal static void CopyFields(Component from, Component to, Dictionary<Object, Object> map)
         {
-            for (var type = from.GetType(); type != null && type != typeof(Component); type = type.BaseType)
+            // The engine's own lifetime state (awoken, started) is the copy's own.
+            for (var type = from.GetType(); type != null && type != typeof(Component); type = type.BaseType == typeof(MonoBehaviour) ? typeof(Behaviour) : type.BaseType)
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     field.SetValue(to, CopyValue(field.GetValue(from), map));
         }
@@ -345,13 +346,19 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal static readonly List<MonoBehaviour> Live = new List<MonoBehaviour>();
-        private bool _started;
+        private bool _started, _awoken;
 
         internal override void Added()
         {
             Live.Add(this);
+            Activated();
+        }
+
+        // Awake on the first activation (at once for an active object, as a prefab's component is set up before it).
+        internal void Activated()
+        {
             if (!gameObject.activeInHierarchy) return;
-            Call("Awake");
+            if (!_awoken) { _awoken = true; Call("Awake"); }
             if (enabled) Enabled();
         }
 
@@ -395,12 +402,27 @@ namespace UnityEngine
 
 namespace UnityEngine
 {
-    // The engine's log: each line goes to standard output.
+    public enum LogType { Error, Assert, Warning, Log, Exception }
+
+    public static class Application
+    {
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+
+        // Every line of the engine's log, as the mod loader listens to it.
+        public static event LogCallback logMessageReceived;
+
+        internal static void Write(object message, LogType type)
+        {
+            if (logMessageReceived != null) logMessageReceived(message?.ToString(), "", type);
+            else System.Console.WriteLine("[Unity " + type + "] " + message);
+        }
+    }
+
     public static class Debug
     {
-        public static void Log(object message) => System.Console.WriteLine("[Unity] " + message);
-        public static void LogWarning(object message) => System.Console.WriteLine("[Unity warning] " + message);
-        public static void LogError(object message) => System.Console.WriteLine("[Unity error] " + message);
+        public static void Log(object message) => Application.Write(message, LogType.Log);
+        public static void LogWarning(object message) => Application.Write(message, LogType.Warning);
+        public static void LogError(object message) => Application.Write(message, LogType.Error);
     }
 
     public class Sprite : Object { }

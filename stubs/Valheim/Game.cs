@@ -112,10 +112,10 @@ public class PlayerProfile
     public void SavePlayerData(Player player)
     {
         m_knownRecipes.Clear();
-        m_knownRecipes.UnionWith(player.m_knownRecipes);
+        m_knownRecipes.UnionWith(player.GetKnownRecipes());
     }
 
-    public void LoadPlayerData(Player player) => player.m_knownRecipes.UnionWith(m_knownRecipes);
+    public void LoadPlayerData(Player player) { foreach (var name in m_knownRecipes) player.AddKnownRecipe(name); }
 
     public void Save()
     {

@@ -54,7 +54,7 @@ public class Player : Humanoid
 
     public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
 
-    internal readonly HashSet<string> m_knownRecipes = new HashSet<string>();
+    private readonly HashSet<string> m_knownRecipes = new HashSet<string>();
     private readonly HashSet<string> m_knownMaterial = new HashSet<string>();
     private readonly Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
     private RaycastHit[] m_raycastHoverHits = new RaycastHit[64];
@@ -109,6 +109,8 @@ public class Player : Humanoid
     }
 
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
+    public void AddKnownRecipe(string name) => m_knownRecipes.Add(name);
+    public HashSet<string> GetKnownRecipes() => new HashSet<string>(m_knownRecipes);
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
     public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
     public override bool IsTeleporting() => m_teleporting;

@@ -25,6 +25,7 @@ namespace GapCloser.Tests
                 "[General]", "ForceOnUntestedVersions = true",
                 "[9 - Debug]", "ChestReloadSkipSelfCheck = true", "LogTeleports = true", "AzuCraftyBoxesBuildCountsSelfCheck = true",
                 "RockSupportSelfCheck = true", "RockSupportLogChecks = true", ""));
+            PlayerProfile.SaveFolder = Path.Combine(Root, "..", "characters");
             World.LoadPlugins(Root);
             Player = World.Open();
         }
@@ -45,4 +46,36 @@ namespace GapCloser.Tests
 
     [CollectionDefinition("game", DisableParallelization = true)]
     public class GameCollection { }
+}
+
+namespace GapCloser.Tests
+{
+    // Game content a test makes, as the game's prefabs and ObjectDB would hold it.
+    public static class Content
+    {
+        private static int _made;
+
+        public static ItemDrop Item(string name)
+        {
+            var prefab = new GameObject(name);
+            prefab.SetActive(false);
+            var drop = prefab.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared.m_name = "$item_" + name;
+            ObjectDB.instance.m_items.Add(prefab);
+            return drop;
+        }
+
+        public static Recipe Recipe(string name, CraftingStation station, params ItemDrop[] materials)
+        {
+            var recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.name = "Recipe_" + name;
+            recipe.m_item = Item(name);
+            recipe.m_craftingStation = station;
+            recipe.m_resources = System.Array.ConvertAll(materials, m => new Piece.Requirement { m_resItem = m, m_amount = 1 });
+            ObjectDB.instance.m_recipes.Add(recipe);
+            return recipe;
+        }
+
+        public static string Unique(string name) => name + "_" + ++_made;
+    }
 }
