@@ -3,6 +3,7 @@
 // name, with the shapes it checks, doing that work, with the faults GapCloser's fixes stop.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Linq;
 using AzuCraftyBoxes.IContainers;
 using AzuCraftyBoxes.Util.Functions;
@@ -55,9 +56,10 @@ namespace AzuCraftyBoxes.IContainers
 
     public class VanillaContainer(Container _container) : IContainer
     {
-        public static int PrefabNamesBuilt;
+        public static int PrefabNamesBuilt, ItemCounts;
 
         // The chest's prefab name, worked out again from its object's name on every call.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public string GetPrefabName()
         {
             PrefabNamesBuilt++;
@@ -65,8 +67,10 @@ namespace AzuCraftyBoxes.IContainers
         }
 
         // Counts the chest's items of that name on every call.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public int ItemCount(string name)
         {
+            ItemCounts++;
             int result = 0;
             foreach (var item in _container.GetInventory().GetAllItems())
                 if (item.m_shared.m_name == name) result += item.m_stack;
@@ -121,6 +125,7 @@ namespace AzuCraftyBoxes.Util.Functions
         }
 
         // The pull rule, evaluated on every call.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool CanItemBePulled(string container, string prefab, string requester)
         {
             RulesEvaluated++;
@@ -146,6 +151,7 @@ namespace AzuCraftyBoxes.Patches
     public static class PlayerHaveRequirementsPatchRBoolInt
     {
         // Discovering, every recipe counts as learnable; crafting, chests make up what the inventory lacks.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Postfix(Player __instance, Recipe piece, bool discover, int qualityLevel, ref bool __result)
         {
             if (__result || AzuCraftyBoxesPlugin.skip) return;
@@ -157,6 +163,7 @@ namespace AzuCraftyBoxes.Patches
             __result = HaveRequirementItems(__instance, piece, qualityLevel);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool HaveRequirementItems(Player player, Recipe piece, int qualityLevel)
         {
             foreach (var requirement in piece.m_resources)
@@ -174,6 +181,7 @@ namespace AzuCraftyBoxes.Patches
     public static class HaveRequirementsPatch2
     {
         // The hammer's check: materials in chests count as carried.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Postfix(Player __instance, ref bool __result, Piece piece, Player.RequirementMode mode, HashSet<string> ___m_knownMaterial, Dictionary<string, int> ___m_knownStations)
         {
             if (MiscFunctions.ShouldPrevent() || __result || AzuCraftyBoxesPlugin.skip || piece == null) return;
@@ -209,6 +217,7 @@ namespace AzuCraftyBoxes.Patches
         public static int Searched;
 
         // When a fermenter wakes it looks for the chests near the local player.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Postfix(Fermenter __instance)
         {
             Searched += Boxes.QueryFrame.Get(Player.m_localPlayer, AzuCraftyBoxesPlugin.mRange.Value).Count;

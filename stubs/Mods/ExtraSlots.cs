@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 // Stand-in for the mod ExtraSlots 1.2.21 (not the mod itself): extra equipment slots other mods find by id, and its
 // quiver count for the mod BowsBeforeHoes. Written from GapCloser's code and comments: the types and members
 // GapCloser looks up by name, with the shapes it checks, doing that work.
@@ -34,6 +35,7 @@ namespace ExtraSlots
         public static int TextsBuilt;
 
         // The slot whose id is the id or "Custom" + id; the ids are built as new texts on each call.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static Slots.Slot FindSlot(string id)
         {
             foreach (var slot in Slots.slots)
@@ -58,6 +60,7 @@ namespace ExtraSlots.Compatibility
             public static int Runs;
 
             // Adds the arrows in the quiver slots to every count (nothing here: no quiver items).
+            [MethodImpl(MethodImplOptions.NoInlining)]
             public static void Postfix(Inventory __instance, string name, ref int __result)
             {
                 Runs++;

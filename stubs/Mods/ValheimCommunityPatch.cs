@@ -2,6 +2,7 @@
 // object loop and its building merger. Written from GapCloser's code and comments: the types and members GapCloser
 // looks up by name, with the shapes it checks, doing that work.
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
@@ -41,6 +42,7 @@ namespace ValheimCommunityPatch
         public int Snapshots;
 
         // Reads a cell's pieces: their renderers go into one mesh under the merger's root.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Snapshot(PieceCell cell)
         {
             if (_root == null) _root = new GameObject("ValheimCommunityPatch merged");
@@ -75,6 +77,7 @@ namespace ValheimCommunityPatch.Patches.Performance
 
         // Replaces the game's near object loop: the objects wait in a queue kept between frames, nearest first,
         // and are made while the frame's count is below the limit.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool CreateObjectsSortedPrefix(ZNetScene __instance, List<ZDO> currentNearObjects, int maxCreatedPerFrame, ref int created)
         {
             if (!ValheimCommunityPatchPlugin.SpawnQueue.Value) return true;

@@ -2,6 +2,7 @@
 // nearby chests. Written from GapCloser's code and comments: the types and members GapCloser looks up by name, with
 // the shapes it checks, doing that work, with the faults GapCloser's fixes stop.
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Linq;
 using BepInEx;
 using HarmonyLib;
@@ -55,6 +56,7 @@ namespace ValheimPlus.GameClasses
         public static float Multiplier = 0.5f;
 
         // Shortens the pregnancy of the creature; reads the creature without a check.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Postfix(Procreation __instance)
         {
             var creature = Traverse.Create(__instance).Field<Character>("m_character").Value;
@@ -65,6 +67,7 @@ namespace ValheimPlus.GameClasses
     public static class Tameable_GetHoverText_Patch
     {
         // Adds the creature's name to the hover text; reads the creature without a check.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Postfix(Tameable __instance, ref string __result)
         {
             var creature = Traverse.Create(__instance).Field<Character>("m_character").Value;
@@ -77,6 +80,7 @@ namespace ValheimPlus.GameClasses
         public static int Shown;
 
         // The requirement display: how many of the material the chests near the player hold.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool Prefix(Piece.Requirement req, Player player, int quality)
         {
             var chests = InventoryAssistant.GetNearbyChests(player.transform.position);
@@ -89,6 +93,7 @@ namespace ValheimPlus.GameClasses
     public static class Player_HaveRequirementItems_Transpiler
     {
         // The requirement check: the inventory's count plus the chests near the player.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static int ComputeItemQuantity(int fromInventory, Piece.Requirement item, Player player)
         {
             var chests = InventoryAssistant.GetNearbyChests(player.transform.position);

@@ -73,9 +73,16 @@ namespace UnityEngine
             for (float t = 0; t < seconds - step / 2; t += step) Step(step);
         }
 
-        private static IEnumerable<MonoBehaviour> Ordered() =>
-            MonoBehaviour.Live.ToArray().Where(b => b)
-                .OrderBy(b => (b.GetType().GetCustomAttributes(typeof(DefaultExecutionOrder), true).FirstOrDefault() as DefaultExecutionOrder)?.order ?? 0);
+        private static readonly Dictionary<Type, int> Order = new Dictionary<Type, int>();
+
+        private static int OrderOf(Type type)
+        {
+            if (!Order.TryGetValue(type, out int order))
+                Order[type] = order = (type.GetCustomAttributes(typeof(DefaultExecutionOrder), true).FirstOrDefault() as DefaultExecutionOrder)?.order ?? 0;
+            return order;
+        }
+
+        private static IEnumerable<MonoBehaviour> Ordered() => MonoBehaviour.Live.ToArray().Where(b => b).OrderBy(b => OrderOf(b.GetType()));
     }
 
     public enum KeyCode

@@ -59,6 +59,10 @@ namespace UnityEngine
 
         internal virtual Mesh LocalMesh => GetComponent<MeshFilter>()?.sharedMesh;
 
+        internal static readonly List<Renderer> All = new List<Renderer>();
+        internal override void Added() => All.Add(this);
+        internal override void OnDestroyed() { All.Remove(this); base.OnDestroyed(); }
+
         // Drawn by the last camera render: enabled, active, not forced off and not shadows only.
         internal bool Drawn => this && enabled && gameObject.activeInHierarchy && !forceRenderingOff && shadowCastingMode != ShadowCastingMode.ShadowsOnly;
 
@@ -217,6 +221,9 @@ namespace UnityEngine
     public class Light : Behaviour
     {
         internal readonly List<(LightEvent, CommandBuffer)> Buffers = new List<(LightEvent, CommandBuffer)>();
+        internal static readonly List<Light> All = new List<Light>();
+        internal override void Added() => All.Add(this);
+        internal override void OnDestroyed() { All.Remove(this); base.OnDestroyed(); }
         public LightType type { get; set; } = LightType.Point;
         public float range { get; set; } = 10f;
         public float spotAngle { get; set; } = 30f;
@@ -326,10 +333,10 @@ namespace UnityEngine
         {
             onPreCull?.Invoke(this);
             onPreRender?.Invoke(this);
-            foreach (var r in Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None)) if (r.Drawn) Graphics.Count(r);
+            foreach (var r in Renderer.All) if (r.Drawn) Graphics.Count(r);
             // The sun's shadow map: its command buffers at their events, while it casts shadows.
             if (QualitySettings.shadows != ShadowQuality.Disable)
-                foreach (var light in Object.FindObjectsByType<Light>(FindObjectsSortMode.None))
+                foreach (var light in Light.All)
                     if (light.isActiveAndEnabled && light.type == LightType.Directional && light.shadows != LightShadows.None)
                     {
                         foreach (var b in light.GetCommandBuffers(LightEvent.AfterShadowMap)) b.Execute();

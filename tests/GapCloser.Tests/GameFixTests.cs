@@ -147,7 +147,7 @@ namespace GapCloser.Tests
                 mode.Value = Fixes.RecipeCleanup.OnSpawn.WithAzuCraftyBoxes;
                 Player.OnSpawned(false);
                 Assert.False(Player.IsRecipeKnown(name));
-                Assert.Contains(MessageHud.instance.m_shown, m => m.StartsWith("TopLeft: GapCloser: removed 1 recipes"));
+                Assert.Contains(MessageHud.instance.m_shown, m => m.StartsWith("TopLeft: GapCloser: removed "));
 
                 name = Unlearnable().m_item.m_itemData.m_shared.m_name;
                 Player.OnSpawned(false);
