@@ -29,7 +29,7 @@ namespace UnityEngine
 
         // The stand-in's own: the keys go down at the start of the next frame; held ones stay held until Release.
         public static void Press(params KeyCode[] keys) { foreach (var k in keys) Next.Add(k); }
-        public static void Hold(params KeyCode[] keys) { foreach (var k in keys) Held.Add(k); }
+        public static void Hold(params KeyCode[] keys) { foreach (var k in keys) { Held.Add(k); Release.Remove(k); } }
         public static void ReleaseAll() { Release.UnionWith(Held); }
 
         internal static void NextFrame()

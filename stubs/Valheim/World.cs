@@ -445,7 +445,7 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
         for (int pass = 0; pass < 3; pass++)
             foreach (HitArea area in m_hitAreas)
             {
-                if (area.m_supported || area.m_health <= 0f) continue;
+                if (area.m_supported) continue;
                 int count = Physics.OverlapBoxNonAlloc(position + area.m_bound.m_pos, area.m_bound.m_size, m_tempColliders, area.m_bound.m_rot, m_rayMask);
                 for (int i = 0; i < count; i++)
                 {

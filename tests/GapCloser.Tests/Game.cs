@@ -30,6 +30,14 @@ namespace GapCloser.Tests
             Player = World.Open();
         }
 
+        // The player at the origin, the main camera behind it looking north, as the world opened.
+        public static void Reset()
+        {
+            Player.transform.position = Vector3.zero;
+            Camera.main.transform.position = new Vector3(0, 2, -4);
+            Camera.main.transform.rotation = Quaternion.identity;
+        }
+
         // The log lines written from now on, read by the returned function.
         public static Func<List<string>> Mark()
         {
@@ -77,5 +85,36 @@ namespace GapCloser.Tests
         }
 
         public static string Unique(string name) => name + "_" + ++_made;
+    }
+}
+
+namespace GapCloser.Tests
+{
+    public static class Shapes
+    {
+        // A unit cube mesh centred on its origin.
+        public static Mesh Cube()
+        {
+            var mesh = new Mesh { name = "cube" };
+            var v = new System.Collections.Generic.List<Vector3>();
+            for (int i = 0; i < 8; i++) v.Add(new Vector3((i & 1) - 0.5f, ((i >> 1) & 1) - 0.5f, ((i >> 2) & 1) - 0.5f));
+            mesh.vertices = v.ToArray();
+            mesh.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+            mesh.RecalculateBounds();
+            return mesh;
+        }
+
+        // A box the size of its scale, with a collider and a drawn cube mesh.
+        public static GameObject Box(string name, Vector3 position, Vector3 size, Transform parent = null, int layer = 0)
+        {
+            var go = new GameObject(name) { layer = layer };
+            go.transform.SetParent(parent, false);
+            go.transform.position = position;
+            go.transform.localScale = size;
+            go.AddComponent<BoxCollider>();
+            go.AddComponent<MeshFilter>().sharedMesh = Cube();
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null) { name = "rock" };
+            return go;
+        }
     }
 }

@@ -164,6 +164,7 @@ namespace GapCloser.Tests
         [Fact]
         public void FastTeleportEndsThePortalTripWhenTheAreaIsReady()
         {
+            Game.Reset();
             var target = new Vector3(500, 0, 500);
             ZDOMan.CreateNewZDO(target + Vector3.forward, "stone");
             var log = Game.Mark();
@@ -310,6 +311,7 @@ namespace GapCloser.Tests
                 light.range = 10f;
                 return go.AddComponent<LightFlicker>();
             }
+            Game.Reset();
             var behind = Lamp(new Vector3(0, 2, -40), LightType.Point);
             var ahead = Lamp(new Vector3(0, 2, 20), LightType.Point);
             var sun = Lamp(new Vector3(0, 2, -40), LightType.Directional);
