@@ -868,7 +868,7 @@ namespace GapCloser.Fixes
             var shown = _show && __instance == _rock && Areas.Count > 0;
             // The cache key folds in the hovered part as well as the refresh
             // count.
-            var key = shown ? _refreshes * 1024 + _hovered : int.MinValue;
+            var key = shown ? _refreshes * 1024 + _hovered : -1;
             // This compares references, so the cache is used only while the game hands back the
             // very same base string. An equal but new string rebuilds the text.
             if (key == _hoverFor && (object)__result == (object)_hoverBase &&
