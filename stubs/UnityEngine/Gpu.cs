@@ -34,7 +34,7 @@ namespace UnityEngine
 
         public void SetData(Array data)
         {
-            int size = Buffer.ByteLength(data);
+            int size = Size(data);
             var handle = GCHandle.Alloc(data, GCHandleType.Pinned);
             try { Marshal.Copy(handle.AddrOfPinnedObject(), Bytes, 0, Math.Min(size, Bytes.Length)); }
             finally { handle.Free(); }
@@ -45,9 +45,11 @@ namespace UnityEngine
         public void GetData(Array data)
         {
             var handle = GCHandle.Alloc(data, GCHandleType.Pinned);
-            try { Marshal.Copy(Bytes, 0, handle.AddrOfPinnedObject(), Math.Min(Buffer.ByteLength(data), Bytes.Length)); }
+            try { Marshal.Copy(Bytes, 0, handle.AddrOfPinnedObject(), Math.Min(Size(data), Bytes.Length)); }
             finally { handle.Free(); }
         }
+
+        private static int Size(Array data) => data.Length * Marshal.SizeOf(data.GetType().GetElementType());
     }
 
     // One dispatch as the registered kernel sees it: what the project bound for that kernel and the shader's values.

@@ -23,6 +23,7 @@ namespace GapCloser.Tests
             Directory.CreateDirectory(Path.Combine(Root, "config"));
             File.WriteAllText(Path.Combine(Root, "config", "eldero.GapCloser.cfg"), string.Join("\n",
                 "[General]", "ForceOnUntestedVersions = true",
+                "[3 - Fixes]", "SunShadowCulling = true",
                 "[9 - Debug]", "ChestReloadSkipSelfCheck = true", "LogTeleports = true", "AzuCraftyBoxesBuildCountsSelfCheck = true",
                 "RockSupportSelfCheck = true", "RockSupportLogChecks = true", ""));
             PlayerProfile.SaveFolder = Path.Combine(Root, "..", "characters");
@@ -103,6 +104,22 @@ namespace GapCloser.Tests
             mesh.RecalculateBounds();
             return mesh;
         }
+
+        // A building piece as a player builds it: wear and tear, a network view and a drawn cube.
+        public static Piece Piece(string name, Vector3 position, bool wear = true)
+        {
+            var go = new GameObject(name + "(Clone)");
+            go.transform.position = position;
+            go.AddComponent<ZNetView>();
+            if (wear) go.AddComponent<WearNTear>();
+            var look = new GameObject("new");
+            look.transform.SetParent(go.transform, false);
+            look.AddComponent<MeshFilter>().sharedMesh = Cube();
+            look.AddComponent<MeshRenderer>().sharedMaterial = Wood;
+            return go.AddComponent<Piece>();
+        }
+
+        public static readonly Material Wood = new Material((Shader)null) { name = "wood" };
 
         // A box the size of its scale, with a collider and a drawn cube mesh.
         public static GameObject Box(string name, Vector3 position, Vector3 size, Transform parent = null, int layer = 0)
