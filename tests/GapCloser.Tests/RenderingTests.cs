@@ -1,4 +1,5 @@
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
@@ -274,6 +275,57 @@ namespace GapCloser.Tests
             Game.Frames();
             Assert.Contains(log(), l => l.Contains("'Building Render Batching' is off") && l.Contains("PieceBatching works again"));
             Clear(pieces);
+        }
+    }
+}
+
+namespace GapCloser.Tests
+{
+    [Collection("game")]
+    public class BenchmarkAllTests
+    {
+        [Fact]
+        public void BenchmarkKeyRunsEachPartAgainstAllOff()
+        {
+            _ = Game.Player;
+            Game.Reset();
+            var log = Game.Mark();
+            void Press()
+            {
+                Input.Hold(KeyCode.LeftShift);
+                Input.Press(KeyCode.End);
+                Game.Frames();
+                Input.ReleaseAll();
+            }
+            var far = Enumerable.Range(0, 8).Select(i => Shapes.Piece("stone_wall", new Vector3(200 + i * 3, 1, 200))).ToArray();
+            Game.Frames(5 * 60);
+            Fixes.HiddenLights.SetPart(false);
+            try
+            {
+                Press();
+                Game.Frames(4 * 41 * 60 + 60);
+                var lines = log();
+                Assert.Contains(lines, l => l.Contains("Benchmarks: run started at") && l.Contains("4 steps, parts here: camera hiding, hidden lights, merged areas"));
+                foreach (var step in new[] { "everything", "camera hiding alone", "hidden lights alone", "merged areas alone" })
+                    Assert.Contains(lines, l => l.Contains("Benchmark " + step + ": BENCHMARK at"));
+                Assert.Single(lines, l => l.Contains("Benchmarks: run done, ran everything, camera hiding alone, hidden lights alone, merged areas alone"));
+                Assert.Contains("Benchmarks: run done", File.ReadAllText(Path.Combine(Game.Root, "GapCloser_benchmarks.txt")));
+                Assert.False(Fixes.HiddenLights.PartOn);
+                Assert.True(Fixes.OcclusionCulling.CameraPart && Fixes.PieceBatching.PartOn && Fixes.OcclusionCulling.Hiding);
+            }
+            finally { Fixes.HiddenLights.SetPart(true); }
+
+            // A second press stops after the step running.
+            log = Game.Mark();
+            Press();
+            Game.Frames(60);
+            Press();
+            Assert.Contains("Center: GapCloser benchmarks: stopping after this one", MessageHud.instance.m_shown);
+            Game.Frames(42 * 60);
+            Assert.Contains(log(), l => l.Contains("Benchmarks: run stopped, ran everything"));
+            Assert.DoesNotContain(log(), l => l.Contains("Benchmark camera hiding alone"));
+            Assert.True(Fixes.HiddenLights.PartOn);
+            foreach (var piece in far) Object.Destroy(piece.gameObject);
         }
     }
 }
