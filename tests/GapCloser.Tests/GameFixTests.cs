@@ -293,6 +293,10 @@ namespace GapCloser.Tests
             Game.Frames();
             Assert.Equal(loads + 2, chest.m_loads);
             chest.SetInUse(false);
+            chest.gameObject.AddComponent<TombStone>();
+            zdo.Set(ZDOVars.s_items, (byte[])zdo.GetByteArray(ZDOVars.s_items).Clone());
+            Game.Frames();
+            Assert.Equal(loads + 3, chest.m_loads);
 
             Game.Frames(61 * 60);
             Assert.Contains(log(), l => l.Contains("ChestReloadSkip 60 s:") && l.Contains("self-check") && l.Contains("MATCH, 0 DIFFERENT"));

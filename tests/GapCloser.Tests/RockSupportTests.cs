@@ -136,3 +136,46 @@ namespace GapCloser.Tests
         }
     }
 }
+
+namespace GapCloser.Tests
+{
+    // The support model the rock view and its checks rest on: a stack of three parts on the ground (0 below 1 below 2).
+    public class RockSupportModelTests
+    {
+        private static readonly bool[] Outside = { true, false, false };
+        private static readonly int[][] Touching = { new[] { 1 }, new[] { 0, 2 }, new[] { 1 } };
+
+        [Fact]
+        public void SupportRunsFromOutsideForThreePasses()
+        {
+            var supported = new bool[3];
+            Fixes.RockSupportModel.Run(Outside, Touching, -1, supported);
+            Assert.Equal(new[] { true, true, true }, supported);
+            Fixes.RockSupportModel.Run(Outside, Touching, 1, supported);
+            Assert.Equal(new[] { true, true, false }, supported);
+            Assert.Equal(1, Fixes.RockSupportModel.Falls(new[] { true, true, true }, supported, 1));
+
+            // A chain to the outside against index order moves one link a pass.
+            var chain = new[] { new[] { 1 }, new[] { 2 }, new[] { 3 }, new[] { 4 }, null };
+            var marks = new bool[5];
+            Fixes.RockSupportModel.Run(new[] { false, false, false, false, true }, chain, -1, marks);
+            Assert.Equal(new[] { false, false, true, true, true }, marks);
+        }
+
+        [Fact]
+        public void ReplayAndClassesFollowWhatBreakingEachPartDrops()
+        {
+            var dead = new bool[3];
+            Assert.Equal(1, Fixes.RockSupportModel.Replay(Outside, Touching, dead, new[] { 1, 2 }, new bool[3]));
+            Assert.Equal(new[] { false, true, true }, dead);
+
+            int[] falls = new int[3], holds = new int[3];
+            var hangs = new bool[3];
+            var alive = new[] { true, true, true };
+            Fixes.RockSupportModel.Classify(Outside, Touching, alive, alive, new bool[3], falls, holds, hangs);
+            Assert.Equal(new[] { 2, 1, 0 }, falls);
+            Assert.Equal(new[] { 2, 1, 0 }, holds);
+            Assert.Equal(new[] { false, true, true }, hangs);
+        }
+    }
+}
