@@ -28,7 +28,7 @@ namespace GapCloser.Tests
                 "AzuCraftyBoxesCraftingList: on", "PieceParticleCulling: on", "ValheimPlusChestCounts: on", "ExtraSlotsFindSlot: on",
                 "ExtraSlotsCountItems: on", "AzuCraftyBoxesChestNames: on", "Smoke: Off", "ChestReloadSkip: on", "AzuCraftyBoxesBuildCounts: on",
                 "LightFlickerOffscreen: on", "ObjectLoadBudget: on", "ObjectLoadBudget: also on ValheimCommunityPatch's spawn queue",
-                "OtherMerger: on", "PieceBatching: on", "HiddenLights: on", "OcclusionCulling: On on", "RockSupport: on", "Benchmarks: End + LeftShift",
+                "OtherMerger: on", "PieceBatching: on", "HiddenLights: on", "SunShadowCulling: on", "OcclusionCulling: On on", "RockSupport: on", "Benchmarks: End + LeftShift",
             };
             var log = string.Join("\n", Game.Log);
             Assert.All(on, line => Assert.Contains("] " + line, log));
