@@ -195,10 +195,7 @@ namespace AzuCraftyBoxes.Patches
                 string name = item.m_itemData.m_shared.m_name;
                 if (mode == Player.RequirementMode.CanBuild)
                 {
-                    int have = __instance.GetInventory().CountItems(name);
-                    foreach (var chest in chests)
-                        if (Boxes.CanItemBePulled(chest.GetPrefabName(), item.name, "")) { chest.ContainsItem(name, 1, out int count); have += Boxes.CheckAndDecrement(count); }
-                    if (have < resource.m_amount) return;
+                    if (__instance.GetInventory().CountItems(name) + Boxes.Count(__instance, item, name) < resource.m_amount) return;
                 }
                 else if (mode == Player.RequirementMode.CanAlmostBuild)
                 {

@@ -382,6 +382,15 @@ namespace UnityEngine
             return tmax >= tmin && tmax >= 0f;
         }
 
+        // The world box around a local box taken through a matrix: its eight corners.
+        internal static Bounds Through(Matrix4x4 m, Bounds local)
+        {
+            var b = new Bounds(m.MultiplyPoint3x4(local.center), Vector3.zero);
+            for (int i = 0; i < 8; i++)
+                b.Encapsulate(m.MultiplyPoint3x4(local.center + Vector3.Scale(local.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
+            return b;
+        }
+
         public override string ToString() => $"Center: {_center}, Extents: {_extents}";
     }
 

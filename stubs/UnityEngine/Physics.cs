@@ -17,18 +17,7 @@ namespace UnityEngine
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
         // The collider's world box: its local box through the transform.
-        public virtual Bounds bounds
-        {
-            get
-            {
-                var local = LocalBox;
-                var m = transform.localToWorldMatrix;
-                var b = new Bounds(m.MultiplyPoint3x4(local.center), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                    b.Encapsulate(m.MultiplyPoint3x4(local.center + Vector3.Scale(local.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
-                return b;
-            }
-        }
+        public virtual Bounds bounds => Bounds.Through(transform.localToWorldMatrix, LocalBox);
 
         internal virtual Bounds LocalBox => new Bounds(Vector3.zero, Vector3.one);
         internal bool Live => this && enabled && gameObject.activeInHierarchy;
@@ -126,9 +115,7 @@ namespace UnityEngine
         // A box (center, half extents, rotation) against the colliders' world boxes: the box's own world box is used.
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask)
         {
-            var box = new Bounds(center, Vector3.zero);
-            for (int i = 0; i < 8; i++)
-                box.Encapsulate(center + orientation * Vector3.Scale(halfExtents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)));
+            var box = Bounds.Through(Matrix4x4.TRS(center, orientation, Vector3.one), new Bounds(Vector3.zero, halfExtents * 2f));
             return Fill(InMask(mask).Where(c => c.bounds.Intersects(box)), results);
         }
 

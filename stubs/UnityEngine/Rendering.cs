@@ -47,13 +47,7 @@ namespace UnityEngine
             get
             {
                 var mesh = LocalMesh;
-                if (mesh == null) return new Bounds(transform.position, Vector3.zero);
-                var local = mesh.bounds;
-                var m = transform.localToWorldMatrix;
-                var b = new Bounds(m.MultiplyPoint3x4(local.center), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                    b.Encapsulate(m.MultiplyPoint3x4(local.center + Vector3.Scale(local.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
-                return b;
+                return mesh == null ? new Bounds(transform.position, Vector3.zero) : Bounds.Through(transform.localToWorldMatrix, mesh.bounds);
             }
         }
 
