@@ -41,7 +41,7 @@ namespace UnityEngine
         public void SetPropertyBlock(MaterialPropertyBlock block) => _hasBlock = block != null && !block.isEmpty;
         public void GetPropertyBlock(MaterialPropertyBlock block) { }
 
-        // The world box of what it draws: its mesh's box through its transform, else a unit box at its position.
+        // The world box of what it draws: its mesh's box through its transform, else an empty box at its position.
         public Bounds bounds
         {
             get

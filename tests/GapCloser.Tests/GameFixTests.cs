@@ -328,6 +328,13 @@ namespace GapCloser.Tests
             Assert.NotEqual(intensity, ahead.GetComponent<Light>().intensity);
             Assert.NotEqual(intensity, sun.GetComponent<Light>().intensity);
             Assert.NotEqual(intensity, wisp.GetComponent<Light>().intensity);
+
+            // No main camera: every light flickers as the game makes it.
+            var eye = Camera.main.gameObject;
+            eye.SetActive(false);
+            try { Game.Frames(10); }
+            finally { eye.SetActive(true); }
+            Assert.NotEqual(intensity, behind.GetComponent<Light>().intensity);
             foreach (var lamp in new[] { behind, ahead, sun, wisp }) UnityEngine.Object.Destroy(lamp.gameObject);
         }
     }
