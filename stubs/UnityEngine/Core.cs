@@ -50,7 +50,6 @@ namespace UnityEngine
         }
 
         public static void Destroy(Object o, float seconds) => Destroy(o);
-        public static void DestroyImmediate(Object o) => Destroy(o);
         public static void DontDestroyOnLoad(Object o) { }
 
         internal virtual void OnDestroyed() { }
@@ -76,8 +75,6 @@ namespace UnityEngine
             GameObject.All.Where(g => g && (inactive == FindObjectsInactive.Include || g.activeInHierarchy))
                 .SelectMany(g => typeof(Component).IsAssignableFrom(typeof(T)) ? g.Components.OfType<T>() : g is T t ? new[] { t } : Enumerable.Empty<T>())
                 .Where(o => o).ToArray();
-
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
     }
 
     public sealed class GameObject : Object
@@ -131,7 +128,6 @@ namespace UnityEngine
         public T GetComponent<T>() => Components.Where(c => c).OfType<T>().FirstOrDefault();
         public Component GetComponent(Type type) => Components.FirstOrDefault(c => c && type.IsInstanceOfType(c));
         public T[] GetComponents<T>() => Components.Where(c => c).OfType<T>().ToArray();
-        public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => transform.GetComponentsInChildren(includeInactive, result);
@@ -200,7 +196,6 @@ namespace UnityEngine
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => gameObject.GetComponentsInChildren(includeInactive, result);
@@ -277,7 +272,6 @@ namespace UnityEngine
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
@@ -291,8 +285,6 @@ namespace UnityEngine
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public bool IsChildOf(Transform other) => this == other || (_parent != null && _parent.IsChildOf(other));
-        public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
-        public void LookAt(Vector3 point) => rotation = Quaternion.LookRotation(point - position);
 
         internal IEnumerable<Transform> Parents()
         {
@@ -393,10 +385,6 @@ namespace UnityEngine
             }
             method?.Invoke(this, null);
         }
-
-        public void Invoke(string method, float seconds) => Call(method);
-        public void CancelInvoke() { }
-        public void InvokeRepeating(string method, float time, float repeat) { }
     }
 }
 

@@ -43,8 +43,6 @@ namespace UnityEngine
 
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
         public static bool GetKey(KeyCode key) => Held.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => false;
-        public static bool anyKey => Held.Count > 0;
     }
 
     // The stand-in's own frame step (see the top of this file).

@@ -13,13 +13,11 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum ComputeBufferType { Default = 0, Raw = 1, Append = 2, Counter = 4, Structured = 16 }
-
     public sealed class ComputeBuffer : IDisposable
     {
         internal byte[] Bytes;
 
-        public ComputeBuffer(int count, int stride, ComputeBufferType type = ComputeBufferType.Default)
+        public ComputeBuffer(int count, int stride)
         {
             this.count = count;
             this.stride = stride;
@@ -127,7 +125,6 @@ namespace UnityEngine
             if (!_assets.TryGetValue(name, out var type) || type != typeof(T).Name) return null;
             var asset = (T)Activator.CreateInstance(typeof(T), true);
             asset.name = name;
-            if (asset is Shader s) Shader.Known[name] = s;
             return asset;
         }
 
@@ -160,7 +157,6 @@ namespace UnityEngine.Rendering
         private readonly List<Action> _steps = new List<Action>();
 
         public string name { get; set; }
-        public int sizeInBytes => _steps.Count;
 
         public void Clear() => _steps.Clear();
         public void Release() => _steps.Clear();

@@ -106,9 +106,6 @@ namespace UnityEngine
             set { while (_triangles.Count < value) _triangles.Add(new int[0]); if (_triangles.Count > value) _triangles.RemoveRange(value, _triangles.Count - value); }
         }
 
-        public int[] GetTriangles(int submesh) => (int[])_triangles[submesh].Clone();
-        public void SetTriangles(int[] t, int submesh) { subMeshCount = Math.Max(subMeshCount, submesh + 1); _triangles[submesh] = (int[])t.Clone(); }
-        public uint GetIndexCount(int submesh) => (uint)_triangles[submesh].Length;
 
         public void RecalculateBounds()
         {
@@ -152,26 +149,19 @@ namespace UnityEngine
         public bool HasProperty(string property) => true;
         public void SetFloat(string property, float value) { }
         public void SetInt(string property, int value) { }
-        public void EnableKeyword(string keyword) { }
-        public bool IsKeywordEnabled(string keyword) => false;
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => defaultValue;
         internal override Object Copy(Transform parent) => new Material(this);
     }
 
     public class Shader : Object
     {
         private static readonly Dictionary<string, Texture> Globals = new Dictionary<string, Texture>();
-        private static readonly Dictionary<string, int> Ids = new Dictionary<string, int>();
-        internal static readonly Dictionary<string, Shader> Known = new Dictionary<string, Shader>();
 
         public Shader() { }
         public Shader(string name) { this.name = name; }
 
         public bool isSupported { get; set; } = true;
-        public static Shader Find(string name) => Known.TryGetValue(name, out var s) ? s : null;
         public static Texture GetGlobalTexture(string name) => Globals.TryGetValue(name, out var t) && t ? t : null;
         public static void SetGlobalTexture(string name, Texture value) => Globals[name] = value;
-        public static int PropertyToID(string name) { if (!Ids.TryGetValue(name, out int id)) Ids[name] = id = Ids.Count + 1; return id; }
     }
 
     public class Texture : Object
@@ -181,11 +171,6 @@ namespace UnityEngine
         public FilterMode filterMode { get; set; }
         public Experimental.Rendering.GraphicsFormat graphicsFormat { get; set; } = Experimental.Rendering.GraphicsFormat.R32_SFloat;
         public TextureWrapMode wrapMode { get; set; }
-    }
-
-    public class Texture2D : Texture
-    {
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
     }
 
     public class RenderTexture : Texture
@@ -290,7 +275,6 @@ namespace UnityEngine
         public delegate void CameraCallback(Camera cam);
 
         public static CameraCallback onPreCull;
-        public static CameraCallback onPreRender;
         public static CameraCallback onPostRender;
         internal static readonly List<Camera> All = new List<Camera>();
 
@@ -326,7 +310,6 @@ namespace UnityEngine
         public void Render()
         {
             onPreCull?.Invoke(this);
-            onPreRender?.Invoke(this);
             foreach (var r in Renderer.All) if (r.Drawn) Graphics.Count(r);
             // The sun's shadow map: its command buffers at their events, while it casts shadows.
             if (QualitySettings.shadows != ShadowQuality.Disable)
@@ -408,11 +391,6 @@ namespace UnityEngine
         public static void CaptureScreenshot(string filename) => System.IO.File.WriteAllBytes(filename, new byte[0]);
     }
 
-    public class Screen
-    {
-        public static int width => 1920;
-        public static int height => 1080;
-    }
 }
 
 namespace UnityEngine.Experimental.Rendering
