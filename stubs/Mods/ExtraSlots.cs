@@ -26,7 +26,6 @@ namespace ExtraSlots
         {
             public string _id;
             public Slot(string id) { _id = id; }
-            public string ID => _id;
         }
     }
 
@@ -59,12 +58,11 @@ namespace ExtraSlots.Compatibility
         {
             public static int Runs;
 
-            // Adds the arrows in the quiver slots to every count (nothing here: no quiver items).
+            // Adds the arrows in the quiver slots to every count; the stand-in has no quiver items, so it counts its runs.
             [MethodImpl(MethodImplOptions.NoInlining)]
             public static void Postfix(Inventory __instance, string name, ref int __result)
             {
                 Runs++;
-                __result += 0 * name.Length;
             }
         }
     }

@@ -60,7 +60,7 @@ namespace ValheimPlus.GameClasses
         public static void Postfix(Procreation __instance)
         {
             var creature = Traverse.Create(__instance).Field<Character>("m_character").Value;
-            __instance.m_pregnancyDuration *= creature.m_name.Length > 0 ? Multiplier : Multiplier;
+            if (creature.m_name.Length > 0) __instance.m_pregnancyDuration *= Multiplier;
         }
     }
 

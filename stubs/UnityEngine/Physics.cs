@@ -30,12 +30,7 @@ namespace UnityEngine
         internal override Bounds LocalBox => new Bounds(center, size);
     }
 
-    public class Rigidbody : Component
-    {
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public Vector3 velocity { get; set; }
-    }
+    public class Rigidbody : Component { }
 
     public struct RaycastHit
     {

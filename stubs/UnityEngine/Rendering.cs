@@ -15,7 +15,6 @@ namespace UnityEngine
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, RFloat = 14, ARGBFloat = 11 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
     public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
     public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
     public enum ParticleSystemCullingMode { Automatic, PauseAndCatchup, Pause, AlwaysSimulate }
     public enum ShadowQuality { Disable, HardOnly, All }
@@ -170,7 +169,6 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; }
         public Experimental.Rendering.GraphicsFormat graphicsFormat { get; set; } = Experimental.Rendering.GraphicsFormat.R32_SFloat;
-        public TextureWrapMode wrapMode { get; set; }
     }
 
     public class RenderTexture : Texture
@@ -183,7 +181,6 @@ namespace UnityEngine
         }
 
         public RenderTextureFormat format { get; }
-        public bool enableRandomWrite { get; set; }
         public bool Create() => true;
         public void Release() { }
         public bool IsCreated() => true;
@@ -205,7 +202,6 @@ namespace UnityEngine
         internal override void OnDestroyed() { All.Remove(this); base.OnDestroyed(); }
         public LightType type { get; set; } = LightType.Point;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public float intensity { get; set; } = 1f;
         public Color color { get; set; } = Color.white;
         public LightShadows shadows { get; set; } = LightShadows.None;
@@ -259,7 +255,6 @@ namespace UnityEngine
         public MainModule main => new MainModule(this);
         public bool isPlaying => _playing && !_paused;
         public bool isPaused => _paused;
-        public bool isStopped => !_playing;
         public void Play() { _playing = true; _paused = false; }
         public void Play(bool withChildren) => Play();
         public void Pause() { _paused = true; }
@@ -299,7 +294,6 @@ namespace UnityEngine
             get => Matrix4x4.Scale(new Vector3(1, 1, -1)) * transform.worldToLocalMatrix;
         }
 
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
         public Matrix4x4 projectionMatrix => Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
 
         internal override void Added() { All.Add(this); base.Added(); }

@@ -198,7 +198,6 @@ public class ZDO
         DataRevision++;
     }
 
-    public void IncreaseDataRevision() => DataRevision++;
 }
 
 public static class ZDOMan
@@ -248,7 +247,6 @@ public class ZNetScene : MonoBehaviour
     }
 
     public GameObject GetPrefab(string name) => m_prefabs.FirstOrDefault(p => p != null && p.name == name);
-    public int InstanceCount() => m_instances.Count;
     public bool HaveInstance(ZDO zdo) => m_instances.ContainsKey(zdo);
 
     private void Update()

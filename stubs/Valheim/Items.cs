@@ -35,7 +35,6 @@ public class ItemDrop : MonoBehaviour
         public class SharedData
         {
             public string m_name = "";
-            public int m_maxStackSize = 50;
         }
     }
 }
@@ -187,8 +186,6 @@ public class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_amountPerLevel = 1;
-        public bool m_recover = true;
         public bool m_upgraderResource;
     }
 
@@ -222,7 +219,6 @@ public class Container : MonoBehaviour
     }
 
     public Inventory GetInventory() => m_inventory;
-    public bool IsInUse() => m_inUse;
     public void SetInUse(bool inUse) => m_inUse = inUse;
 
     private void Update()

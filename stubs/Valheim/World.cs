@@ -501,6 +501,5 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
 
 public class Fermenter : MonoBehaviour
 {
-    public float m_fermentationDuration = 2400f;
     private void Awake() { }
 }
