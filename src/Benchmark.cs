@@ -120,7 +120,7 @@ internal static class Benchmark {
         try {
             System.IO.File.AppendAllText(
                 System.IO.Path.Combine(BepInEx.Paths.BepInExRootPath, FileName),
-                $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} GapCloser 1.3.7: {line}{NewLine}");
+                $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} GapCloser {Plugin.ModVersion}: {line}{NewLine}");
         } catch (Exception ex) {
             Plugin.Log.LogWarning($"the benchmark file could not be written ({ex.GetType().Name}: {ex.Message})");
         }

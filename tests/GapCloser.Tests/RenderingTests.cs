@@ -129,7 +129,7 @@ namespace GapCloser.Tests
             Assert.Contains(log(), l => l.Contains("OcclusionCulling 5 s: at (0, 0) benchmark,"));
             var result = log().Single(l => l.Contains("OcclusionCulling: BENCHMARK at (0, -4)"));
             Assert.Contains("hiding on", result);
-            Assert.Contains(result.Substring(result.IndexOf("OcclusionCulling: BENCHMARK")), File.ReadAllText(Path.Combine(Game.Root, "GapCloser_benchmarks.txt")));
+            Assert.Contains($"GapCloser {Plugin.ModVersion}: " + result.Substring(result.IndexOf("OcclusionCulling: BENCHMARK")), File.ReadAllText(Path.Combine(Game.Root, "GapCloser_benchmarks.txt")));
             Assert.True(Fixes.OcclusionCulling.Hiding);
             Clear(back);
         }
