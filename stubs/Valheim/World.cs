@@ -431,7 +431,7 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
         }
     }
 
-    // A part touching the ground or anything outside the rock, or a supported part, is supported; the others break.
+    // A part touching the ground or anything outside the rock, or a supported part, is supported; the others are not.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateSupport()
     {
@@ -460,8 +460,6 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
                     break;
                 }
             }
-        for (int i = 0; i < m_hitAreas.Count; i++)
-            if (!m_hitAreas[i].m_supported && m_hitAreas[i].m_health > 0f) BreakArea(i);
     }
 
     // A hit breaks the parts it reaches, then the unsupported ones fall.
@@ -481,7 +479,10 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
             BreakArea(i);
             broke = true;
         }
-        if (broke) UpdateSupport();
+        if (!broke) return;
+        UpdateSupport();
+        for (int i = 0; i < m_hitAreas.Count; i++)
+            if (!m_hitAreas[i].m_supported && m_hitAreas[i].m_health > 0f) BreakArea(i);
     }
 
     private void BreakArea(int index)

@@ -121,13 +121,17 @@ namespace GapCloser.Tests
         {
             var at = new Vector3(-360, 0, 300);
             var rock = Rock(at, out var parts);
+            // Part 3 floats: loose, it falls at the next hit and not before.
+            parts[3].transform.position += new Vector3(0, 2, 0);
             Aim(at);
-            Game.Frames(61 * 60);
             var log = Game.Mark();
-            rock.Damage(new HitData { m_attacker = Player, m_hitCollider = parts[0].GetComponent<Collider>(), m_point = parts[0].transform.position, m_damage = 100f });
-            Assert.Equal(3, rock.m_broken);
+            Game.Frames(61 * 60);
+            Assert.Equal(0, rock.m_broken);
+            Assert.Contains(log(), l => l.Contains("RockSupport: last 60 s:") && !l.Contains("self-check 0 times") && l.Contains(" 0 differ from the game;"));
+            rock.Damage(new HitData { m_attacker = Player, m_hitCollider = parts[2].GetComponent<Collider>(), m_point = parts[2].transform.position, m_damage = 100f });
+            Assert.Equal(2, rock.m_broken);
             Game.Frames(60);
-            Assert.Contains(log(), l => l.Contains("RockSupport: hit on rock5_copper at (-360, 300) broke [0]: predicted to fall [1,2], fell [1,2], MATCH"));
+            Assert.Contains(log(), l => l.Contains("RockSupport: hit on rock5_copper at (-360, 300) broke [2]: predicted to fall [3], fell [3], MATCH"));
             Game.Frames(60 * 60);
             Assert.Contains(log(), l => l.Contains("RockSupport: last 60 s:") && l.Contains(" 0 differ from the game;") && l.Contains("1 outcomes matched"));
             Assert.DoesNotContain(log(), l => l.Contains("differ from the game's own check"));
