@@ -4,6 +4,7 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Linq;
+using System.Reflection.Emit;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
@@ -18,6 +19,8 @@ namespace ValheimPlus
             var harmony = new Harmony("org.bepinex.plugins.valheim_plus");
             harmony.Patch(AccessTools.Method(typeof(Procreation), "Awake"), postfix: new HarmonyMethod(typeof(GameClasses.Procreation_Awake_Patch), "Postfix"));
             harmony.Patch(AccessTools.Method(typeof(Tameable), "GetHoverText"), postfix: new HarmonyMethod(typeof(GameClasses.Tameable_GetHoverText_Patch), "Postfix"));
+            harmony.Patch(AccessTools.Method(typeof(InventoryGui), "SetupRequirement"), prefix: new HarmonyMethod(typeof(GameClasses.InventoryGui_SetupRequirement_Patch), "Prefix"));
+            harmony.Patch(AccessTools.Method(typeof(Player), nameof(Player.HaveRequirementItems)), transpiler: new HarmonyMethod(typeof(GameClasses.Player_HaveRequirementItems_Transpiler), "Transpiler"));
         }
     }
 
@@ -77,21 +80,35 @@ namespace ValheimPlus.GameClasses
 
     public static class InventoryGui_SetupRequirement_Patch
     {
-        public static int Shown;
-
-        // The requirement display: how many of the material the chests near the player hold.
+        // The requirement display: the amount shown counts what the chests near the player hold too.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool Prefix(Piece.Requirement req, Player player, int quality)
         {
             var chests = InventoryAssistant.GetNearbyChests(player.transform.position);
             int inChests = InventoryAssistant.GetItemAmountInItemList(InventoryAssistant.GetNearbyChestItemsByContainerList(chests), req.m_resItem.m_itemData, quality, true);
-            Shown = player.GetInventory().CountItems(req.m_resItem.m_itemData.m_shared.m_name) + inChests;
-            return true;
+            InventoryGui.instance.m_requirementTexts.Add(player.GetInventory().CountItems(req.m_resItem.m_itemData.m_shared.m_name) + inChests + "/" + req.m_amount);
+            return false;
         }
     }
 
     public static class Player_HaveRequirementItems_Transpiler
     {
+        // Crafting, each material's inventory count goes through ComputeItemQuantity.
+        public static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
+        {
+            var code = instructions.ToList();
+            // The requirement's local is the one loaded before its first m_resItem read.
+            var requirement = code[code.FindIndex(i => i.LoadsField(AccessTools.Field(typeof(Piece.Requirement), nameof(Piece.Requirement.m_resItem)))) - 1];
+            int count = code.FindIndex(i => i.Calls(AccessTools.Method(typeof(Inventory), nameof(Inventory.CountItems))));
+            code.InsertRange(count + 1, new[]
+            {
+                new CodeInstruction(requirement.opcode, requirement.operand),
+                new CodeInstruction(OpCodes.Ldarg_0),
+                new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(Player_HaveRequirementItems_Transpiler), nameof(ComputeItemQuantity))),
+            });
+            return code;
+        }
+
         // The requirement check: the inventory's count plus the chests near the player.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static int ComputeItemQuantity(int fromInventory, Piece.Requirement item, Player player)

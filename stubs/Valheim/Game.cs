@@ -390,9 +390,24 @@ public class InventoryGui : MonoBehaviour
     private void Awake() => instance = this;
     public static bool IsVisible() => instance != null && instance.m_visible;
 
-    // Redraws the recipe list from the local player's known recipes.
+    // Redraws the recipe list from the local player's known recipes, and the selected recipe's requirements.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateCraftingPanel(bool focusView = false) => m_craftingPanelUpdates++;
+    public void UpdateCraftingPanel(bool focusView = false)
+    {
+        m_craftingPanelUpdates++;
+        m_requirementTexts.Clear();
+        if (m_selectedRecipe == null || Player.m_localPlayer == null) return;
+        foreach (Piece.Requirement req in m_selectedRecipe.m_resources)
+            if (req.m_resItem != null && req.m_amount > 0) SetupRequirement(req, Player.m_localPlayer, 1);
+    }
+
+    // Shows one requirement: the amount the player carries over the amount needed.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static bool SetupRequirement(Piece.Requirement req, Player player, int quality)
+    {
+        instance.m_requirementTexts.Add(player.GetInventory().CountItems(req.m_resItem.m_itemData.m_shared.m_name) + "/" + req.m_amount);
+        return true;
+    }
 
     // Crafts the selected recipe: takes its resources and adds the item.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -405,6 +420,8 @@ public class InventoryGui : MonoBehaviour
     }
 
     public Recipe m_selectedRecipe;
+    // The amount texts of the selected recipe's requirements, as the crafting panel shows them.
+    public readonly List<string> m_requirementTexts = new List<string>();
 }
 
 public class EnvMan : MonoBehaviour

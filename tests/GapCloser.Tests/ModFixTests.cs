@@ -184,20 +184,40 @@ namespace GapCloser.Tests
         public void ValheimPlusChestCountsCountInTheChestsThemselves()
         {
             var iron = Content.Item(Content.Unique("iron"));
+            var recipe = Content.Recipe(Content.Unique("helmet"), null, iron);
+            recipe.m_resources[0].m_amount = 9;
             var at = Player.transform.position + new Vector3(2, 0, 0);
             var chests = new[] { Chest(iron, 3, at), Chest(iron, 4, at), Chest(null, 0, at) };
-            chests[1].GetInventory().GetAllItems()[0].m_quality = 2;
+            Player.GetInventory().AddItem(iron.gameObject, 2);
             Global.SetWorldLevel(0);
-            var requirement = new Piece.Requirement { m_resItem = iron, m_amount = 1 };
+            var logged = (bool[])AccessTools.Field(typeof(Fixes.ValheimPlusChestCounts), "Logged").GetValue(null);
+            logged[0] = logged[1] = false;
             var log = Game.Mark();
-            Assert.Equal(5, ValheimPlus.GameClasses.Player_HaveRequirementItems_Transpiler.ComputeItemQuantity(-2, requirement, Player));
-            ValheimPlus.GameClasses.InventoryGui_SetupRequirement_Patch.Prefix(requirement, Player, 2);
-            Assert.Equal(4, ValheimPlus.GameClasses.InventoryGui_SetupRequirement_Patch.Shown);
-            Assert.Contains(log(), l => l.Contains("ValheimPlusChestCounts: requirement check counted " + iron.m_itemData.m_shared.m_name + " in ") && l.Contains(" chests without a list (7)"));
-            Assert.Contains(log(), l => l.Contains("ValheimPlusChestCounts: requirement display counted"));
-            Global.SetWorldLevel(1);
-            try { Assert.Equal(0, ValheimPlus.GameClasses.Player_HaveRequirementItems_Transpiler.ComputeItemQuantity(0, requirement, Player)); }
-            finally { Global.SetWorldLevel(0); }
+            // AzuCraftyBoxes' own chest counting stays out of the way.
+            AzuCraftyBoxesPlugin.skip = true;
+            try
+            {
+                Assert.True(Player.HaveRequirements(recipe, false, 1, 1));
+                InventoryGui.instance.m_selectedRecipe = recipe;
+                InventoryGui.instance.UpdateCraftingPanel();
+                Assert.Equal(new[] { "9/9" }, InventoryGui.instance.m_requirementTexts);
+                Assert.Contains(log(), l => l.Contains("ValheimPlusChestCounts: requirement check counted " + iron.m_itemData.m_shared.m_name + " in ") && l.Contains(" chests without a list (7)"));
+                Assert.Contains(log(), l => l.Contains("ValheimPlusChestCounts: requirement display counted " + iron.m_itemData.m_shared.m_name + " in ") && l.Contains(" chests without a list (7)"));
+
+                // The display counts the recipe's quality only; the check, below the world level, nothing.
+                chests[1].GetInventory().GetAllItems()[0].m_quality = 2;
+                InventoryGui.instance.UpdateCraftingPanel();
+                Assert.Equal(new[] { "5/9" }, InventoryGui.instance.m_requirementTexts);
+                Global.SetWorldLevel(1);
+                Assert.False(Player.HaveRequirements(recipe, false, 1, 1));
+            }
+            finally
+            {
+                AzuCraftyBoxesPlugin.skip = false;
+                Global.SetWorldLevel(0);
+                InventoryGui.instance.m_selectedRecipe = null;
+                Player.GetInventory().RemoveItem(iron.m_itemData.m_shared.m_name, 2);
+            }
             foreach (var chest in chests) UnityEngine.Object.Destroy(chest.gameObject);
         }
 
