@@ -97,9 +97,11 @@ namespace ValheimPlus.GameClasses
         public static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
             var code = instructions.ToList();
+            var resItem = AccessTools.Field(typeof(Piece.Requirement), nameof(Piece.Requirement.m_resItem));
+            var countItems = AccessTools.Method(typeof(Inventory), nameof(Inventory.CountItems));
             // The requirement's local is the one loaded before its first m_resItem read.
-            var requirement = code[code.FindIndex(i => i.LoadsField(AccessTools.Field(typeof(Piece.Requirement), nameof(Piece.Requirement.m_resItem)))) - 1];
-            int count = code.FindIndex(i => i.Calls(AccessTools.Method(typeof(Inventory), nameof(Inventory.CountItems))));
+            var requirement = code[code.FindIndex(i => i.LoadsField(resItem)) - 1];
+            int count = code.FindIndex(i => i.Calls(countItems));
             code.InsertRange(count + 1, new[]
             {
                 new CodeInstruction(requirement.opcode, requirement.operand),
