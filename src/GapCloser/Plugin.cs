@@ -124,23 +124,17 @@ namespace GapCloser
             string version = target.Metadata.Version.ToString();
             // Exact string match on the full version, for example "1.8.19" matches only 1.8.19 and
             // not 1.8.19.1.
-            return Checked(fix, guid, version, versions);
-        }
-
-        // True when the value is listed, or with ForceOnUntestedVersions on; an unlisted value goes in the log
-        private static bool Checked(string fix, string subject, string value, string[] listed)
-        {
-            if (Array.IndexOf(listed, value) >= 0)
+            if (Array.IndexOf(versions, version) < 0)
             {
-                return true;
+                if (_force.Value)
+                {
+                    Log.LogWarning($"{fix}: {guid} {version} is not a checked version ({string.Join(", ", versions)}), forced on by ForceOnUntestedVersions");
+                    return true;
+                }
+                Log.LogWarning($"{fix}: {guid} {version} is not a checked version ({string.Join(", ", versions)}), the fix stays off (ForceOnUntestedVersions turns it on)");
+                return false;
             }
-            if (_force.Value)
-            {
-                Log.LogWarning($"{fix}: {subject} {value} is not a checked version ({string.Join(", ", listed)}), forced on by ForceOnUntestedVersions");
-                return true;
-            }
-            Log.LogWarning($"{fix}: {subject} {value} is not a checked version ({string.Join(", ", listed)}), the fix stays off (ForceOnUntestedVersions turns it on)");
-            return false;
+            return true;
         }
 
         // True when the method's code digest is listed, or another digest with ForceOnUntestedVersions on.
@@ -152,7 +146,19 @@ namespace GapCloser
                 Log.LogWarning($"{fix}: the method to check was not found, the fix stays off");
                 return false;
             }
-            return Checked(fix, $"{method.DeclaringType?.FullName}.{method.Name} code", CodeDigest(method), checkedCodes);
+            string code = CodeDigest(method);
+            if (Array.IndexOf(checkedCodes, code) >= 0)
+            {
+                return true;
+            }
+            string target = $"{method.DeclaringType?.FullName}.{method.Name}";
+            if (_force.Value)
+            {
+                Log.LogWarning($"{fix}: {target} code {code} is not a checked version ({string.Join(", ", checkedCodes)}), forced on by ForceOnUntestedVersions");
+                return true;
+            }
+            Log.LogWarning($"{fix}: {target} code {code} is not a checked version ({string.Join(", ", checkedCodes)}), the fix stays off (ForceOnUntestedVersions turns it on)");
+            return false;
         }
 
         // CRC-32 of the method's IL bytes, as 8 upper-case hex digits.
@@ -179,7 +185,18 @@ namespace GapCloser
 
         internal static bool GameMatches(string fix)
         {
-            return Checked(fix, "Valheim", Version.CurrentVersion.ToString(), CheckedGameVersions);
+            string version = Version.CurrentVersion.ToString();
+            if (Array.IndexOf(CheckedGameVersions, version) >= 0)
+            {
+                return true;
+            }
+            if (_force.Value)
+            {
+                Log.LogWarning($"{fix}: Valheim {version} is not a checked version ({string.Join(", ", CheckedGameVersions)}), forced on by ForceOnUntestedVersions");
+                return true;
+            }
+            Log.LogWarning($"{fix}: Valheim {version} is not a checked version ({string.Join(", ", CheckedGameVersions)}), the fix stays off (ForceOnUntestedVersions turns it on)");
+            return false;
         }
     }
 }

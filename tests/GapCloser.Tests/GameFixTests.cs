@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.IO;
-using System.Linq;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
