@@ -433,10 +433,15 @@ namespace GapCloser.Fixes
 
                     // Cleared only while nothing is hidden, so no hidden renderer loses the record
                     // needed to put it back.
+                    // The entries listed so far keep theirs, since the tests can still hide them.
                     if (Cache.Count >= MaxCached && HiddenCount == 0)
                     {
                         Cache.Clear();
                         Skipped.Clear();
+                        foreach (var listed in Entries)
+                        {
+                            Cache[listed.Piece] = listed;
+                        }
                     }
                     Cache[piece] = entry;
                 }

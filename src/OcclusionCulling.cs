@@ -437,10 +437,16 @@ namespace GapCloser.Fixes
                 // The cache is only emptied while neither part has anything hidden, because its
                 // entries hold the saved modes needed to put renderers back. Emptying it also
                 // empties Skipped, so every piece is read again, rejected ones included.
+                // The pieces listed lose their entries with it, so the tests leave those alone
+                // until the next rebuild lists them again.
                 if (Cache.Count >= MaxCached && HiddenCount == 0 && SunHiddenCount == 0)
                 {
                     Cache.Clear();
                     Skipped.Clear();
+                    foreach (Entry listed in Entries)
+                    {
+                        if (!ReferenceEquals(listed.Piece, null)) listed.Gone = true;
+                    }
                 }
                 Cache[piece] = entry;
             }

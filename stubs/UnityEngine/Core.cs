@@ -338,11 +338,13 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal static readonly List<MonoBehaviour> Live = new List<MonoBehaviour>();
+        internal static int LiveVersion;
         private bool _started, _awoken;
 
         internal override void Added()
         {
             Live.Add(this);
+            LiveVersion++;
             Activated();
         }
 
@@ -359,6 +361,7 @@ namespace UnityEngine
 
         internal void Tick(string step)
         {
+            if (_started && Method(step) == null) return; // nothing to run
             if (!isActiveAndEnabled) return;
             if (!_started) { _started = true; Call("Start"); }
             Call(step);
@@ -369,12 +372,15 @@ namespace UnityEngine
             if (isActiveAndEnabled) Disabled();
             Call("OnDestroy");
             Live.Remove(this);
+            LiveVersion++;
             base.OnDestroyed();
         }
 
         private static readonly Dictionary<(Type, string), MethodInfo> Methods = new Dictionary<(Type, string), MethodInfo>();
 
-        internal void Call(string message)
+        internal void Call(string message) => Method(message)?.Invoke(this, null);
+
+        private MethodInfo Method(string message)
         {
             var key = (GetType(), message);
             if (!Methods.TryGetValue(key, out var method))
@@ -383,7 +389,7 @@ namespace UnityEngine
                     method = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
                 Methods[key] = method;
             }
-            method?.Invoke(this, null);
+            return method;
         }
     }
 }

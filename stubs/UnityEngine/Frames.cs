@@ -78,7 +78,19 @@ namespace UnityEngine
             return order;
         }
 
-        private static IEnumerable<MonoBehaviour> Ordered() => MonoBehaviour.Live.ToArray().Where(b => b).OrderBy(b => OrderOf(b.GetType()));
+        private static MonoBehaviour[] _ordered;
+        private static int _orderedVersion = -1;
+
+        // Sorted again only when a behaviour came or went.
+        private static IEnumerable<MonoBehaviour> Ordered()
+        {
+            if (_orderedVersion != MonoBehaviour.LiveVersion)
+            {
+                _ordered = MonoBehaviour.Live.Where(b => b).OrderBy(b => OrderOf(b.GetType())).ToArray();
+                _orderedVersion = MonoBehaviour.LiveVersion;
+            }
+            return _ordered;
+        }
     }
 
     public enum KeyCode

@@ -51,6 +51,7 @@ namespace UnityEngine
         }
 
         internal virtual Mesh LocalMesh => GetComponent<MeshFilter>()?.sharedMesh;
+        internal Material[] Materials => _materials;
 
         internal static readonly List<Renderer> All = new List<Renderer>();
         internal override void Added() => All.Add(this);
@@ -95,6 +96,7 @@ namespace UnityEngine
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
         public int[] triangles { get => _triangles.SelectMany(t => t).ToArray(); set { _triangles = new List<int[]> { value }; } }
+        internal int IndexCount => _triangles.Sum(t => t.Length);
         public Bounds bounds { get; set; }
         public bool isReadable { get; set; } = true;
         public IndexFormat indexFormat { get; set; }
@@ -358,8 +360,8 @@ namespace UnityEngine
         {
             var mesh = r.LocalMesh;
             _drawCalls += mesh != null ? mesh.subMeshCount : 1;
-            _triangles += mesh != null ? mesh.triangles.Length / 3 : 0;
-            foreach (var m in r.sharedMaterials) if (m != null && Passes.Add(m)) _setPassCalls++;
+            _triangles += mesh != null ? mesh.IndexCount / 3 : 0;
+            foreach (var m in r.Materials) if (m != null && Passes.Add(m)) _setPassCalls++;
         }
     }
 

@@ -89,6 +89,30 @@ namespace GapCloser.Tests
             Game.Frames(20);
             Assert.Equal(ShadowCastingMode.ShadowsOnly, Look(back).shadowCastingMode);
             Clear(front, back, plant, door, cart);
+
+            // Past 30000 pieces the cache empties between two rebuilds, while the list read before is still
+            // tested: a piece of it hidden then comes back when seen again.
+            var bed = Shapes.Piece("bed", new Vector3(0, 1, 30));
+            var many = new List<Component> { bed };
+            for (int i = 0; i < 30000; i++) many.Add(Shapes.Piece("wood_floor", new Vector3(i % 20 - 10, 0, i / 20 % 20 - 10)));
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+            var cache = (System.Collections.IDictionary)typeof(Fixes.OcclusionCulling).GetField("Cache", flags).GetValue(null);
+            var nextList = typeof(Fixes.OcclusionCulling).GetField("_nextList", flags);
+            bool emptied = false;
+            for (int i = 0; i < 3000 && !emptied; i++)
+            {
+                int had = cache.Count;
+                float list = (float)nextList.GetValue(null);
+                Game.Frames();
+                emptied = cache.Count < had && (float)nextList.GetValue(null) == list && list - Time.time > 0.2f;
+            }
+            Assert.True(emptied);
+            WallZ = 20f;
+            Game.Frames(70);
+            WallZ = 1000f;
+            Game.Frames(10);
+            Assert.Equal(ShadowCastingMode.On, Look(bed).shadowCastingMode);
+            Clear(many.ToArray());
         }
 
         [Fact]
