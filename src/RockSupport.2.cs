@@ -649,7 +649,7 @@ namespace GapCloser.Fixes
                 _own[i] = Touching.Count > 0 ? Touching.ToArray() : null;
             }
             // A -1 here means no part is taken away: this gives the support as it stands now.
-            RockSupportModel.Run(_outside, _own, -1, _now);
+            RockSupportModel.Run(_outside, _own, -1, Array.ConvertAll(_alive, a => !a), _now);
             _fallsNow = RockSupportModel.Falls(_alive, _now, -1);
             RockSupportModel.Classify(_outside, _own, _alive, _now, _scratch, _falls, _holds, _hangs);
             _best = -1;

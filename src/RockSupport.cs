@@ -764,7 +764,7 @@ namespace GapCloser.Fixes
                 _own[i] = Touching.Count > 0 ? Touching.ToArray() : null;
             }
 
-            RockSupportModel.Run(_outside, _own, -1, _now);
+            RockSupportModel.Run(_outside, _own, -1, Array.ConvertAll(_alive, a => !a), _now);
             _fallsNow = RockSupportModel.Falls(_alive, _now, -1);
             RockSupportModel.Classify(_outside, _own, _alive, _now, _scratch, _falls, _holds, _hangs);
             _best = -1;

@@ -128,6 +128,7 @@ internal static class RockSupportModel
         // Hangs is only set to true below, so it must be cleared first or marks from an earlier
         // call would remain.
         Array.Clear(hangs, 0, hangs.Length);
+        bool[] gone = Array.ConvertAll(alive, a => !a);
         for (int i = 0; i < alive.Length; i++)
         {
             falls[i] = holds[i] = 0;
@@ -135,9 +136,9 @@ internal static class RockSupportModel
             {
                 continue;
             }
-            // Dead pieces are not excluded here and can still give support to their neighbours
-            // while each piece is removed.
-            Run(outside, own, i, scratch);
+            // Dead pieces are excluded here and give their neighbours no support while each piece
+            // is removed.
+            Run(outside, own, i, gone, scratch);
             for (int j = 0; j < alive.Length; j++)
             {
                 if (!alive[j] || j == i || scratch[j])

@@ -111,6 +111,8 @@ namespace GapCloser.Fixes
             // Any rock can set hangs, so it is cleared once for the whole run. falls and holds are
             // reset rock by rock below.
             Array.Clear(hangs, 0, hangs.Length);
+            // Dead rocks pass no support on, as in the game.
+            bool[] gone = Array.ConvertAll(alive, a => !a);
 
             for (int i = 0; i < alive.Length; i++)
             {
@@ -118,7 +120,7 @@ namespace GapCloser.Fixes
                 if (!alive[i])
                     continue;
 
-                Run(outside, own, i, scratch);
+                Run(outside, own, i, gone, scratch);
 
                 for (int j = 0; j < alive.Length; j++)
                     if (alive[j] && j != i && !scratch[j])

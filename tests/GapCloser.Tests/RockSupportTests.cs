@@ -180,6 +180,13 @@ namespace GapCloser.Tests
             Assert.Equal(new[] { 2, 1, 0 }, falls);
             Assert.Equal(new[] { 2, 1, 0 }, holds);
             Assert.Equal(new[] { false, true, true }, hangs);
+
+            // A dead part holds nothing: 0 on the ground is gone, so 1 hangs from 2, which stands on 3.
+            var chain = new[] { new[] { 1 }, new[] { 0, 2 }, new[] { 1, 3 }, new[] { 2 } };
+            alive = new[] { false, true, true, true };
+            falls = new int[4];
+            Fixes.RockSupportModel.Classify(new[] { true, false, false, true }, chain, alive, alive, new bool[4], falls, new int[4], new bool[4]);
+            Assert.Equal(new[] { 0, 0, 1, 2 }, falls);
         }
     }
 }
