@@ -164,8 +164,13 @@ namespace GapCloser.Fixes
             Detach();
             Pyramid?.Release();
             Info?.Release();
+            // Both were made with HideAndDontSave, so nothing else destroys them.
             if (Cascades != null)
+            {
                 Cascades.Release();
+                UnityEngine.Object.Destroy(Cascades);
+            }
+            UnityEngine.Object.Destroy(_capture);
             Pyramid = Info = null;
         }
     }
