@@ -227,15 +227,15 @@ internal static class AzuCraftyBoxesBuildCounts
         // count it writes to the out parameter.
         DynamicMethod method = new DynamicMethod( "GapCloser_ChestCount", typeof( int ), new[]{ typeof( object ), typeof( string ) }, typeof( AzuCraftyBoxesBuildCounts ).Module, true );
         ILGenerator build = method.GetILGenerator();
-        LocalBuilder out0 = build.DeclareLocal( typeof( int ) );
+        LocalBuilder amount = build.DeclareLocal( typeof( int ) );
         build.Emit( OpCodes.Ldarg_0 );
         build.Emit( OpCodes.Castclass, container );
         build.Emit( OpCodes.Ldarg_1 );
         build.Emit( OpCodes.Ldc_I4_1 );
-        build.Emit( OpCodes.Ldloca_S, out0 );
+        build.Emit( OpCodes.Ldloca_S, amount );
         build.Emit( OpCodes.Call, contains );
         build.Emit( OpCodes.Pop );
-        build.Emit( OpCodes.Ldloc, out0 );
+        build.Emit( OpCodes.Ldloc, amount );
         build.Emit( OpCodes.Ret );
         return (Func<object, string, int>) method.CreateDelegate( typeof( Func<object, string, int> ) );
     }
@@ -386,10 +386,10 @@ internal static class AzuCraftyBoxesBuildCounts
             switch ( mode )
             {
             case Player.RequirementMode.CanBuild:
-                int togeter = player.GetInventory().CountItems( name );
+                int carried = player.GetInventory().CountItems( name );
                 // Chests are walked only when the inventory alone falls short. Example: 10 wood
                 // needed, 4 carried, 7 pullable in chests: 4 + 7 = 11, so this material passes.
-                if ( togeter < resource.m_amount && togeter + Total( reqItem, name, nearby ) < resource.m_amount )
+                if ( carried < resource.m_amount && carried + Total( reqItem, name, nearby ) < resource.m_amount )
                 {
                     return;
                 }
@@ -418,7 +418,7 @@ internal static class AzuCraftyBoxesBuildCounts
 
     private static void Fresh( IList chests )
     {
-        int now = UnityEngine.Time.frameCount;
+        int now = Time.frameCount;
         // Totals are kept only within one frame, for the same list object and with no inventory
         // change since they were filled.
         if ( now == _frame && ReferenceEquals( chests, _list ) && !_changed )

@@ -142,8 +142,6 @@ internal static class Benchmark {
         RenderClock.Stop();
     }
 
-    // ---- benchmark ----
-
     internal static void Frame() {
         if (!_started) {
             return;
@@ -195,12 +193,12 @@ internal static class Benchmark {
         _pos = cam.transform.position;
         _rot = cam.transform.rotation;
         _moved = _turned = 0;
-        for (var stateLoop = 0; stateLoop < 2; stateLoop++) {
-            Ms[stateLoop].Clear();
-            Render[stateLoop].Clear();
-            Draw[stateLoop] = Pass[stateLoop] = Tris[stateLoop] = Extra[stateLoop] = Jump[stateLoop] = LongJump[stateLoop] = 0;
-            Jumps[stateLoop] = LongJumps[stateLoop] = 0;
-            Long[stateLoop].Clear();
+        for (var side = 0; side < 2; side++) {
+            Ms[side].Clear();
+            Render[side].Clear();
+            Draw[side] = Pass[side] = Tris[side] = Extra[side] = Jump[side] = LongJump[side] = 0;
+            Jumps[side] = LongJumps[side] = 0;
+            Long[side].Clear();
         }
 
         Plugin.Log.LogInfo($"{_name}: benchmark started at {DateTime.Now:HH:mm:ss}, ({_pos.x:0}, {_pos.z:0})");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Reflection.Emit;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -15,7 +16,7 @@ namespace GapCloser.Fixes
         private static readonly string[] CheckedCode = { "9A10BCD7" };
         private const string Name = "ExtraSlotsFindSlot";
         private static AccessTools.FieldRef<object, string> _idOf;
-        private static System.Reflection.FieldInfo _slots;
+        private static FieldInfo _slots;
         private static Type _slotType;
         private static bool _logged;
         private static readonly Dictionary<string, string> CustomIds = new Dictionary<string, string>();
@@ -46,12 +47,12 @@ namespace GapCloser.Fixes
         // ldsfld Slots.slots; ldarg.0; call Find; castclass Slot; ret
         private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
-            yield return new CodeInstruction(System.Reflection.Emit.OpCodes.Ldsfld, _slots);
-            yield return new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_0);
-            yield return new CodeInstruction(System.Reflection.Emit.OpCodes.Call,
+            yield return new CodeInstruction(OpCodes.Ldsfld, _slots);
+            yield return new CodeInstruction(OpCodes.Ldarg_0);
+            yield return new CodeInstruction(OpCodes.Call,
                 AccessTools.Method(typeof(ExtraSlotsFindSlot), nameof(Find)));
-            yield return new CodeInstruction(System.Reflection.Emit.OpCodes.Castclass, _slotType);
-            yield return new CodeInstruction(System.Reflection.Emit.OpCodes.Ret);
+            yield return new CodeInstruction(OpCodes.Castclass, _slotType);
+            yield return new CodeInstruction(OpCodes.Ret);
         }
 
         // the first slot whose id is the id or "Custom" + id, otherwise null
@@ -63,13 +64,13 @@ namespace GapCloser.Fixes
             foreach (object slot in slots)
             {
                 if (slot == null) continue;
-                string apiid = _idOf(slot);
+                string slotId = _idOf(slot);
                 // string == compares by value without building a new string.
-                if (apiid == id) return Found(slot);
+                if (slotId == id) return Found(slot);
                 // The custom id is built at most once per call, and only when the first non-null
                 // slot does not match.
                 if (custom == null) custom = CustomId(id);
-                if (apiid == custom) return Found(slot);
+                if (slotId == custom) return Found(slot);
             }
             return null;
         }

@@ -185,9 +185,9 @@ internal static class HiddenLights
 
   private static Entry Read(Piece piece)
   {
-    var znv = piece.GetComponent<ZNetView>();
+    var nview = piece.GetComponent<ZNetView>();
     // Pieces under a Rigidbody are skipped, as are pieces without a valid network view.
-    if (znv == null || !znv.IsValid() || piece.GetComponentInParent<Rigidbody>() != null)
+    if (nview == null || !nview.IsValid() || piece.GetComponentInParent<Rigidbody>() != null)
       return null;
     // Only pieces with the game's own destructibility count as buildings.
     if (piece.GetComponent<WearNTear>() == null)

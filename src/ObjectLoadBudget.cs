@@ -190,13 +190,13 @@ namespace GapCloser.Fixes
                 return code;
             }
 
-            MethodInfo helper2 = AccessTools.Method(typeof(ObjectLoadBudget), helper);
+            MethodInfo helperMethod = AccessTools.Method(typeof(ObjectLoadBudget), helper);
             for (int i = inserts.Count - 1; i >= 0; --i) // from the end, earlier indices stay valid
                 code.InsertRange(inserts[i] + 1, new[]
                 {
                     new CodeInstruction(OpCodes.Ldarg_3),
                     new CodeInstruction(OpCodes.Ldind_I4),
-                    new CodeInstruction(OpCodes.Call, helper2)
+                    new CodeInstruction(OpCodes.Call, helperMethod)
                 });
             return code;
         }

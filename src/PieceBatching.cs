@@ -119,10 +119,10 @@ namespace GapCloser.Fixes {
           + " m are drawn as a few merged meshes per area (far fewer draw calls), with the game's own level of detail.");
       if (!_enabled.Value || !Plugin.GameMatches(Name)) return;
 
-      var value = AccessTools.Field(typeof(Piece), "s_allPieces");
+      var allPieces = AccessTools.Field(typeof(Piece), "s_allPieces");
       var setHealth = AccessTools.Method(typeof(WearNTear), "SetHealthVisual");
       var destroyed = AccessTools.Method(typeof(Piece), "OnDestroy");
-      if (value == null || !value.IsStatic || value.FieldType != typeof(List<Piece>)
+      if (allPieces == null || !allPieces.IsStatic || allPieces.FieldType != typeof(List<Piece>)
           || setHealth == null || destroyed == null) {
         Plugin.Log.LogWarning("PieceBatching: the game's piece list or piece events did not look as checked, off");
         // A null entry keeps Frame and PartAvailable off for the session.
@@ -135,7 +135,7 @@ namespace GapCloser.Fixes {
         return;
       }
 
-      _allPieces = AccessTools.StaticFieldRefAccess<List<Piece>>(value);
+      _allPieces = AccessTools.StaticFieldRefAccess<List<Piece>>(allPieces);
       harmony.Patch(setHealth,
           prefix: new HarmonyMethod(AccessTools.Method(typeof(PieceBatching), "HealthBefore")),
           postfix: new HarmonyMethod(AccessTools.Method(typeof(PieceBatching), "HealthVisual")));
@@ -367,7 +367,7 @@ namespace GapCloser.Fixes {
           mesh.RecalculateBounds();
           // Frees the CPU copy; the merged mesh is never combined again.
           mesh.UploadMeshData(true);
-          var batch = new GameObject("GapCloser merged " + cell.Key.ToString() + " " + group.Key.Material.name);
+          var batch = new GameObject("GapCloser merged " + cell.Key + " " + group.Key.Material.name);
           batch.layer = group.Key.Layer;
           batch.transform.SetParent(_root.transform, false);
           batch.transform.position = cell.Bounds.center;

@@ -29,9 +29,9 @@ namespace GapCloser.Fixes
         private static ConfigEntry<bool> _enabled, _showAnchors, _selfCheck, _logChecks;
         private static ConfigEntry<Color> _fallsColor, _bestColor, _anchorColor, _heldColor;
         private static ConfigEntry<KeyboardShortcut> _toggleKey;
-        private static ConfigEntry<float> MaxDistance;
-        private static ConfigEntry<float> ShowSeconds;
-        private static ConfigEntry<float> RefreshSeconds;
+        private static ConfigEntry<float> _maxDistance;
+        private static ConfigEntry<float> _showSeconds;
+        private static ConfigEntry<float> _refreshSeconds;
         private const float SelfCheckSeconds = 2f;
         private const float StatSeconds = 60f;
         private const int QueryBuffer = 128;
@@ -98,15 +98,15 @@ namespace GapCloser.Fixes
             _toggleKey = config.Bind(Section, "ToggleKey",
                 new KeyboardShortcut(KeyCode.O, KeyCode.LeftShift),
                 "Hides or shows the tint while playing, shown again at every start.");
-            MaxDistance = config.Bind(Section, "MaxDistance", 25f,
+            _maxDistance = config.Bind(Section, "MaxDistance", 25f,
                 new ConfigDescription(
                     "Maximum distance from your character to the aimed rock surface in meters. Reuses the game's hover ray, which reaches 50 meters from the camera.",
                     new AcceptableValueRange<float>(1f, 50f)));
-            ShowSeconds = config.Bind(Section, "ShowSeconds", 5f,
+            _showSeconds = config.Bind(Section, "ShowSeconds", 5f,
                 new ConfigDescription(
                     "Seconds the tint remains after looking away. 0 hides it immediately. For a longer view, try 10 or 30. MaxDistance still applies.",
                     new AcceptableValueRange<float>(0f, 300f)));
-            RefreshSeconds = config.Bind(Section, "RefreshSeconds", 1.0f,
+            _refreshSeconds = config.Bind(Section, "RefreshSeconds", 1.0f,
                 new ConfigDescription(
                     "Seconds between support calculations while the tint is visible. Starts at 1 for testing. Set 0.5 for faster updates. Hit diagnostics can refresh outside this interval.",
                     new AcceptableValueRange<float>(0.1f, 10f)));
@@ -164,8 +164,8 @@ namespace GapCloser.Fixes
                 + ", self-check " + (_selfCheck.Value ? "on" : "off") + ", console command " + Command);
             if (_logChecks.Value)
                 Plugin.Log.LogInfo(Name + ": reuses the game's hover ray, range " +
-                    MaxDistance.Value.ToString("0.##") + " m, linger " + ShowSeconds.Value.ToString("0.##") +
-                    " s, support refresh " + RefreshSeconds.Value.ToString("0.##") +
+                    _maxDistance.Value.ToString("0.##") + " m, linger " + _showSeconds.Value.ToString("0.##") +
+                    " s, support refresh " + _refreshSeconds.Value.ToString("0.##") +
                     " s; hidden tint skips normal support refreshes");
         }
 
@@ -232,7 +232,7 @@ namespace GapCloser.Fixes
                         typeof(Vector3).MakeByRefType(), typeof(Quaternion).MakeByRefType() },
                     typeof(RockSupport).Module, true);
                 var il = method.GetILGenerator();
-                var copies = new (int Out, FieldInfo Field, System.Type Type)[]
+                var copies = new (int Out, FieldInfo Field, Type Type)[]
                 {
                     (1, posField, typeof(Vector3)),
                     (2, sizeField, typeof(Vector3)),
@@ -406,7 +406,7 @@ namespace GapCloser.Fixes
         private static void Register()
         {
             new Terminal.ConsoleCommand(Command, "switches the mine rock support view on and off",
-                args => Switch(args), isCheat: false);
+                Switch, isCheat: false);
         }
 
         private static void Switch(Terminal.ConsoleEventArgs args)
@@ -643,8 +643,8 @@ namespace GapCloser.Fixes
             Watch();
             if (_rock == null) { if (Areas.Count > 0) Forget(); return; }
             if (!CanShow(aimed, Time.time - _lastSeen,
-                (player.transform.position - _lastPoint).sqrMagnitude, ShowSeconds.Value,
-                MaxDistance.Value)) { Forget(); return; }
+                (player.transform.position - _lastPoint).sqrMagnitude, _showSeconds.Value,
+                _maxDistance.Value)) { Forget(); return; }
 
             // A hidden tint keeps focus and linger running but skips refresh and drawing.
             if (!_show) return;
@@ -653,7 +653,7 @@ namespace GapCloser.Fixes
             var revision = nview.GetZDO().DataRevision;
             if (Time.time >= _nextRefresh)
             {
-                _nextRefresh = Time.time + RefreshSeconds.Value;
+                _nextRefresh = Time.time + _refreshSeconds.Value;
                 _lastRevision = revision;
                 try { Refresh(_rock); }
                 catch (Exception ex)
@@ -739,7 +739,7 @@ namespace GapCloser.Fixes
                             " colliders or more (the game's buffer is full there too), first time this session");
                     }
                 }
-                var out_ = false;
+                var outside = false;
                 Touching.Clear();
                 for (int j = 0; j < found; j++)
                 {
@@ -747,18 +747,18 @@ namespace GapCloser.Fixes
                     // The part's own collider, triggers and colliders on rigidbodies never hold a
                     // part.
                     if (c == own || c.attachedRigidbody != null || c.isTrigger) continue;
-                    if (c.gameObject.layer == ground) { out_ = true; continue; }
+                    if (c.gameObject.layer == ground) { outside = true; continue; }
                     // Any other destructible holds the part only when it stands
                     // below the rock's origin.
                     var body = c.gameObject.GetComponentInParent<IDestructible>();
-                    if (body == null) { out_ = true; continue; }
+                    if (body == null) { outside = true; continue; }
                     int other;
                     // Another part of this rock counts as a neighbour only when its collider is
                     // indexed. Otherwise it falls to the height rule below.
                     if (body == (IDestructible)rock && IndexOf.TryGetValue(c, out other)) Touching.Add(other);
-                    else if (c.transform.position.y < rockPos.y) out_ = true;
+                    else if (c.transform.position.y < rockPos.y) outside = true;
                 }
-                _outside[i] = out_;
+                _outside[i] = outside;
                 // This is null rather than an empty array when nothing touches, and Snapshot
                 // writes an empty column for it.
                 _own[i] = Touching.Count > 0 ? Touching.ToArray() : null;
@@ -848,14 +848,14 @@ namespace GapCloser.Fixes
                     default: block = null; break;
                 }
                 if (block == null) continue;
-                var mesh = _meshFilter(Areas[i]);
-                var mf = mesh != null ? mesh.sharedMesh : null;
-                if (mf == null) continue;
-                var matrix = mesh.transform.localToWorldMatrix;
+                var filter = _meshFilter(Areas[i]);
+                var mesh = filter != null ? filter.sharedMesh : null;
+                if (mesh == null) continue;
+                var matrix = filter.transform.localToWorldMatrix;
                 // Every submesh gets the tint on layer 0 in this camera only, and it neither casts
                 // nor receives shadows.
-                for (int sub = 0; sub < mf.subMeshCount; sub++)
-                    Graphics.DrawMesh(mf, matrix, _tint, 0, cam, sub, block,
+                for (int sub = 0; sub < mesh.subMeshCount; sub++)
+                    Graphics.DrawMesh(mesh, matrix, _tint, 0, cam, sub, block,
                         ShadowCastingMode.Off, false);
             }
         }

@@ -63,16 +63,15 @@ namespace GapCloser.Fixes
             var transpiler = new HarmonyMethod(AccessTools.Method(typeof(ValheimPlusChestCounts), nameof(Transpiler)));
 
             var patched = new List<string>();
-            foreach (var site in new (MethodInfo, string)[]
+            foreach (var (method, site) in new (MethodInfo, string)[]
             {
                 (getter, "requirement display"),
                 (check, "requirement check"),
             })
             {
-                var method = site.Item1;
                 if (method == null)
                 {
-                    Plugin.Log.LogWarning(Name + ": ValheimPlus' " + site.Item2 + " not found, left as it is");
+                    Plugin.Log.LogWarning(Name + ": ValheimPlus' " + site + " not found, left as it is");
                     continue;
                 }
 
@@ -83,9 +82,9 @@ namespace GapCloser.Fixes
                 harmony.Patch(method, transpiler: transpiler);
                 // An unmatched method gets its code back unchanged, so it keeps running as it did.
                 if (_replaced == 1)
-                    patched.Add(site.Item2);
+                    patched.Add(site);
                 else
-                    Plugin.Log.LogWarning(Name + ": ValheimPlus' " + site.Item2 + " did not look as checked, left as it is");
+                    Plugin.Log.LogWarning(Name + ": ValheimPlus' " + site + " did not look as checked, left as it is");
             }
 
             if (patched.Count > 0)
