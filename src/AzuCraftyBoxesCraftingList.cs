@@ -24,10 +24,6 @@ using UnityEngine;
 /// </summary>
 internal static class AzuCraftyBoxesCraftingList {
 
-    /// <summary>
-    /// Pull-rule answers are reset every RuleSeconds as a whole. An inventory change clears only
-    /// Counts, never Rules.
-    /// </summary>
     private const string Name = "AzuCraftyBoxesCraftingList";
 
     // Names, not types.
@@ -38,6 +34,10 @@ internal static class AzuCraftyBoxesCraftingList {
     // Chest counts are kept only while no inventory reports a change; these clocks cap how long any
     // kept value is used.
     private const float CountSeconds = 2f;
+    /// <summary>
+    /// Pull-rule answers are reset every RuleSeconds as a whole. An inventory change clears only
+    /// Counts, never Rules.
+    /// </summary>
     private const float RuleSeconds = 5f;
 
     private static readonly string[] CheckedVersions = { "1.8.19" };
@@ -145,7 +145,7 @@ internal static class AzuCraftyBoxesCraftingList {
             return true;
         }
 
-        float time = UnityEngine.Time.realtimeSinceStartup;
+        float time = Time.realtimeSinceStartup;
         // The two-second clock runs from the last timed clear, not per entry. A count stored 1.9 s
         // after that clear is reused for only 0.1 s more.
         if (time - _countsSince > CountSeconds) {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
@@ -140,7 +141,7 @@ namespace GapCloser.Fixes
             Plugin.Log.LogWarning($"{Name}: self-check DIFFERENT for {chest.name} at {chest.transform.position}: {difference}");
         }
 
-        private static string Difference(System.Collections.Generic.List<ItemDrop.ItemData> held, System.Collections.Generic.List<ItemDrop.ItemData> stored)
+        private static string Difference(List<ItemDrop.ItemData> held, List<ItemDrop.ItemData> stored)
         {
             // Items are compared in list order, so the same items in another order count as
             // different.
@@ -161,7 +162,7 @@ namespace GapCloser.Fixes
             return null;
         }
 
-        private static bool SameData(System.Collections.Generic.Dictionary<string, string> a, System.Collections.Generic.Dictionary<string, string> b)
+        private static bool SameData(Dictionary<string, string> a, Dictionary<string, string> b)
         {
             // A null dictionary and an empty one count as the same.
             int ac = a?.Count ?? 0, bc = b?.Count ?? 0;

@@ -113,7 +113,7 @@ namespace GapCloser.Fixes
             if (Plugin.CodeMatches(Name, snapshot, CheckedCode))
             {
                 _harmony.Patch(snapshot, prefix: new HarmonyMethod(
-                    AccessTools.Method(typeof(OtherMerger), nameof(OtherMerger.BeforeSnapshot))));
+                    AccessTools.Method(typeof(OtherMerger), nameof(BeforeSnapshot))));
                 _hooked = true;
                 Plugin.Log.LogInfo(Name + ": on for ValheimCommunityPatch " + info.Metadata.Version +
                     ", pieces get their own renderer settings back before it reads a cell, its merged meshes are tested like pieces");

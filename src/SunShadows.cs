@@ -32,9 +32,7 @@ namespace GapCloser.Fixes
         {
             _shader = shader;
 
-            var material = new Material(capture);
-            material.hideFlags = HideFlags.HideAndDontSave;
-            _capture = material;
+            _capture = new Material(capture) { hideFlags = HideFlags.HideAndDontSave };
 
             _info = shader.FindKernel("ShadowInfo");
             _first = shader.FindKernel("ShadowFirstLevel");

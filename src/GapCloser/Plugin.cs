@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
