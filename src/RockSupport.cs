@@ -52,7 +52,7 @@ namespace GapCloser.Fixes
         // changes.
         private static bool[] _outside = new bool[0], _alive = new bool[0], _now = new bool[0];
         private static bool[] _scratch = new bool[0];
-        private static int[][] _own = new int[0][];
+        private static int[][] _neighbours = new int[0][];
         private static int[] _falls = new int[0], _holds = new int[0];
         private static bool[] _hangs = new bool[0];
         private static int _hovered = -1;
@@ -79,7 +79,7 @@ namespace GapCloser.Fixes
             public MineRock5 Rock;
             public object[] Parts;
             public bool[] Alive, Outside, Hit;
-            public int[][] Own;
+            public int[][] Neighbours;
             public float At, ChangedAt;
             public bool Changed;
         }
@@ -441,7 +441,7 @@ namespace GapCloser.Fixes
                     Parts = Areas.ToArray(),
                     Alive = (bool[])_alive.Clone(),
                     Outside = (bool[])_outside.Clone(),
-                    Own = (int[][])_own.Clone(),
+                    Neighbours = (int[][])_neighbours.Clone(),
                     Hit = HitParts(__instance, hit),
                     At = Time.time,
                 };
@@ -544,7 +544,7 @@ namespace GapCloser.Fixes
             // predicted to fall when start marks it, it was alive before the hit and it was not
             // itself broken.
             for (int i = 0; i < n; i++) start[i] = !p.Alive[i];
-            RockSupportModel.Replay(p.Outside, p.Own, start, broke.ToArray(), new bool[n]);
+            RockSupportModel.Replay(p.Outside, p.Neighbours, start, broke.ToArray(), new bool[n]);
             var predicted = new List<int>();
             for (int i = 0; i < n; i++)
                 if (start[i] && p.Alive[i] && !broke.Contains(i)) predicted.Add(i);
@@ -583,7 +583,7 @@ namespace GapCloser.Fixes
             for (int i = 0; i < Areas.Count && i < _alive.Length; i++)
                 sb.AppendLine(i + "," + (_alive[i] ? 1 : 0) + "," + (_outside[i] ? 1 : 0) + "," +
                     (_now[i] ? 1 : 0) + "," + _falls[i] + "," + _holds[i] + "," + KindOf(i) + "," +
-                    (_own[i] != null ? string.Join(" ", _own[i]) : ""));
+                    (_neighbours[i] != null ? string.Join(" ", _neighbours[i]) : ""));
             File.WriteAllText(Path.Combine(folder, "rock_state.txt"), sb.ToString());
             return "rock support: " + Label(_rock) + ", " +
                 _aliveCount + " of " + Areas.Count + " parts left, " + _fallsNow + " loose, best part " +
@@ -698,7 +698,7 @@ namespace GapCloser.Fixes
                 _alive = new bool[n];
                 _now = new bool[n];
                 _scratch = new bool[n];
-                _own = new int[n][];
+                _neighbours = new int[n][];
                 _falls = new int[n];
                 _holds = new int[n];
                 _hangs = new bool[n];
@@ -761,12 +761,12 @@ namespace GapCloser.Fixes
                 _outside[i] = outside;
                 // This is null rather than an empty array when nothing touches, and Snapshot
                 // writes an empty column for it.
-                _own[i] = Touching.Count > 0 ? Touching.ToArray() : null;
+                _neighbours[i] = Touching.Count > 0 ? Touching.ToArray() : null;
             }
 
-            RockSupportModel.Run(_outside, _own, -1, Array.ConvertAll(_alive, a => !a), _now);
+            RockSupportModel.Run(_outside, _neighbours, -1, Array.ConvertAll(_alive, a => !a), _now);
             _fallsNow = RockSupportModel.Falls(_alive, _now, -1);
-            RockSupportModel.Classify(_outside, _own, _alive, _now, _scratch, _falls, _holds, _hangs);
+            RockSupportModel.Classify(_outside, _neighbours, _alive, _now, _scratch, _falls, _holds, _hangs);
             _best = -1;
             _bestFalls = 0;
             _anchors = 0;

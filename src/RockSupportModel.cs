@@ -15,13 +15,13 @@ namespace GapCloser.Fixes
 
         // Support passes from rocks outside to their neighbours, for a fixed number
         // of passes. The marks are cleared before every run.
-        public static void Run(bool[] outside, int[][] own, int removed, bool[] supported)
+        public static void Run(bool[] outside, int[][] neighbours, int removed, bool[] supported)
         {
-            Run(outside, own, removed, null, supported);
+            Run(outside, neighbours, removed, null, supported);
         }
 
         // Rocks marked gone pass no support on.
-        public static void Run(bool[] outside, int[][] own, int removed, bool[] gone, bool[] supported)
+        public static void Run(bool[] outside, int[][] neighbours, int removed, bool[] gone, bool[] supported)
         {
             int n = outside.Length;
             // Only the first outside.Length marks are cleared, so supported must be at least that
@@ -40,13 +40,13 @@ namespace GapCloser.Fixes
                         continue;
                     }
 
-                    int[] mine = own[i];
-                    if (mine == null)
+                    int[] touching = neighbours[i];
+                    if (touching == null)
                         continue;
 
-                    for (int k = 0; k < mine.Length; k++)
+                    for (int k = 0; k < touching.Length; k++)
                     {
-                        int j = mine[k];
+                        int j = touching[k];
                         // Replay passes -1 here, so no rock is skipped. The removed rock can still
                         // get a mark itself, and Falls leaves it out.
                         if (j == removed)
@@ -77,7 +77,7 @@ namespace GapCloser.Fixes
 
         // Breaks each rock in turn and lets every rock left without support fall
         // with it. Returns how many fell besides the broken ones.
-        public static int Replay(bool[] outside, int[][] own, bool[] dead, int[] broke, bool[] scratch)
+        public static int Replay(bool[] outside, int[][] neighbours, bool[] dead, int[] broke, bool[] scratch)
         {
             int rest = 0;
             foreach (int rock in broke)
@@ -88,7 +88,7 @@ namespace GapCloser.Fixes
                     continue;
 
                 dead[rock] = true;
-                Run(outside, own, -1, dead, scratch);
+                Run(outside, neighbours, -1, dead, scratch);
 
                 // Rocks that fall here are marked dead, so the next break in the list counts only
                 // new falls.
@@ -105,7 +105,7 @@ namespace GapCloser.Fixes
 
         // Per rock: how many others would lose their support without it, and how
         // many of those are marked now (those hang off it).
-        public static void Classify(bool[] outside, int[][] own, bool[] alive, bool[] now,
+        public static void Classify(bool[] outside, int[][] neighbours, bool[] alive, bool[] now,
             bool[] scratch, int[] falls, int[] holds, bool[] hangs)
         {
             // Any rock can set hangs, so it is cleared once for the whole run. falls and holds are
@@ -120,7 +120,7 @@ namespace GapCloser.Fixes
                 if (!alive[i])
                     continue;
 
-                Run(outside, own, i, gone, scratch);
+                Run(outside, neighbours, i, gone, scratch);
 
                 for (int j = 0; j < alive.Length; j++)
                     if (alive[j] && j != i && !scratch[j])
