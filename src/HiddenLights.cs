@@ -175,10 +175,10 @@ internal static class HiddenLights
       _bounds?.Release();
       _result?.Release();
       _rect?.Release();
-      var cap = System.Math.Max(256, _count * 3 / 2);
-      _bounds = new ComputeBuffer(cap * 2, sizeof(float) * 4);
-      _result = new ComputeBuffer(cap, sizeof(float) * 4);
-      _rect = new ComputeBuffer(cap, sizeof(float) * 4);
+      var capacity = System.Math.Max(256, _count * 3 / 2);
+      _bounds = new ComputeBuffer(capacity * 2, sizeof(float) * 4);
+      _result = new ComputeBuffer(capacity, sizeof(float) * 4);
+      _rect = new ComputeBuffer(capacity, sizeof(float) * 4);
     }
     _bounds.SetData(BoundsData);
   }

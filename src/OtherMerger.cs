@@ -133,10 +133,10 @@ namespace GapCloser.Fixes
                 // __0 is the cell, the snapshot's only parameter.
                 var pieces = __0 != null ? _pieces.GetValue(__0) as System.Collections.IEnumerable : null;
                 if (pieces != null)
-                    foreach (object d in pieces)
+                    foreach (object entry in pieces)
                     {
-                        var w = d != null ? _wear.GetValue(d) as WearNTear : null;
-                        if (w != null && OcclusionCulling.Restore(w.GetComponent<Piece>())) restored++;
+                        var wear = entry != null ? _wear.GetValue(entry) as WearNTear : null;
+                        if (wear != null && OcclusionCulling.Restore(wear.GetComponent<Piece>())) restored++;
                     }
                 else restored = OcclusionCulling.RestoreAll();
                 // Logged once per session, and only when something was put back.
